@@ -1,0 +1,86 @@
+using Emgu.CV;
+using Emgu.CV.Structure;
+using System;
+using System.Windows;
+
+namespace ImageProcessingPipeline
+{
+    public class FlatFieldCorrection
+    {
+        public static Image<Gray, byte> GenerateFlatFieldCorrection()
+        {
+            // Open file selection dialog
+            Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog
+            {
+                Title = "Select Flat Field Images",
+                Filter = "Image Files|*.tif;*.tiff;*.bmp;*.jpg;*.jpeg",
+                Multiselect = true
+            };
+
+            if (dialog.ShowDialog() == true)
+            {
+                string[] imagePaths = dialog.FileNames;
+                // An empty selection yields no reference image.
+                if (imagePaths.Length == 0) return null;
+
+                // Initialize the first image
+                Image<Gray, byte> firstImage = new Image<Gray, byte>(imagePaths[0]);
+                // Float accumulator sized from the first image; every later image must match this
+                // size or Accumulate throws.
+                Image<Gray, float> flatFieldAccumulator = new Image<Gray, float>(firstImage.Size);
+
+                // Accumulate images
+                foreach (string image in imagePaths)
+                {
+                    using (Image<Gray, byte> img = new Image<Gray, byte>(image))
+                    using (var img32 = img.Convert<Gray, float>())
+                    {
+                        // Sums in float so many 8-bit images never overflow. Example: 50 images at
+                        // 255 reach 12750.
+                        CvInvoke.Accumulate(img32, flatFieldAccumulator);
+                    }
+                    GC.Collect();
+                }
+
+                // Compute the average
+                flatFieldAccumulator._Mul(1.0 / imagePaths.Length);
+
+                // Example: three pixels of 100, 110 and 120 accumulate to 330, scale to 110.0,
+                // then round to byte 110.
+                var toReturn = flatFieldAccumulator.Convert<Gray, byte>().Clone();
+
+                flatFieldAccumulator.Dispose();
+                firstImage.Dispose();
+
+                GC.Collect();
+
+                return toReturn;
+            }
+
+            return null;
+        }
+
+        public static Image<TColor, TDepth> ApplyFlatFieldCorrection<TColor, TDepth>(Image<TColor, TDepth> inputImage, Image<TColor, TDepth> flatField) where TColor : struct, IColor where TDepth : struct
+        {
+            // Inputs are checked before any conversion so bad arguments fail fast.
+            if (inputImage == null) throw new ArgumentNullException(nameof(inputImage), "Input image cannot be null.");
+            if (flatField == null) throw new ArgumentNullException(nameof(flatField), "Flat-field correction image cannot be null.");
+            if (inputImage.Size != flatField.Size) throw new ArgumentException("Input image and flat-field correction must have the same dimensions.");
+
+            using Image<TColor, float> img32 = inputImage.Convert<TColor, float>();
+            using Image<TColor, float> flatF32 = flatField.Convert<TColor, float>();
+
+            // Normalize by the flat-field correction image
+            Image<TColor, float> corrected = new Image<TColor, float>(img32.Size);
+            // Per-pixel division with scale 1.0; where the reference pixel is zero, OpenCV writes
+            // zero rather than failing. Example: input 120 over reference 200 gives 0.6.
+            CvInvoke.Divide(img32, flatF32, corrected, 1.0);
+
+            // Converting back to byte rounds the ratios, so most corrected values land at 0 or 1
+            // and values above 255 saturate.
+            var correctedTypedImage = corrected.Convert<TColor, TDepth>();
+
+            return correctedTypedImage;
+        }
+    }
+}
