@@ -862,7 +862,7 @@ namespace ImageProcessingPipeline
 
             DeconvolutionOptions DeconvolutionDialogOptions = new DeconvolutionOptions
             {
-                Method = (p.Method == 0) ? DeconvolutionMethod.Wiener : DeconvolutionMethod.RichardsonLucy,
+                Method = (DeconvolutionMethod)p.Method,
                 Iterations = p.Iterations,
                 PsfSize = p.PsfSize,
                 PsfSigma = p.Sigma,

@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
-using Emgu.Util;
 using Microsoft.Win32;
 using Syncfusion.Windows.Shared;
 using Volume_Pipeline_Creator;
@@ -1226,7 +1225,7 @@ namespace Image_Pipeline_Creator
                 try
                 {
                     // 1) FFT-apply mask
-                    tempResult = Volume_Pipeline_Creator.FftFilter.ApplyMask(_srcGray, maskSnap);
+                    tempResult = FftFilter.ApplyMask(_srcGray, maskSnap);
 
                     // 2) Create full BitmapSource on THIS background thread
                     BitmapSource fullBmp = ToBitmapSourceForDisplay(tempResult);

@@ -1,5 +1,3 @@
-using Advanced_Processing;
-using Advanced_Processing.Advanced_Processing;
 using BitMiracle.LibTiff.Classic;
 using Emgu.CV;
 using Emgu.CV.CvEnum;

@@ -1,4 +1,3 @@
-using Advanced_Processing;
 using Emgu.CV;
 using Emgu.CV.Structure;
 using System;

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ImageProcessingPipeline
+{
+    public partial class App : Application
+    {
+    }
+}

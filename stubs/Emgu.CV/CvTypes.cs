@@ -1,0 +1,114 @@
+// Part of the Emgu.CV stand-in written for this project: conversions between the Emgu.CV shapes
+// the program uses and OpenCvSharp4's.
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using Emgu.CV.CvEnum;
+
+namespace Emgu.CV
+{
+    internal static class CvTypes
+    {
+        internal static OpenCvSharp.MatType MatType(DepthType depth, int channels)
+        {
+            return OpenCvSharp.MatType.MakeType((int)depth, channels);
+        }
+
+        internal static DepthType DepthOf(Type t)
+        {
+            if (t == typeof(byte)) return DepthType.Cv8U;
+            if (t == typeof(ushort)) return DepthType.Cv16U;
+            if (t == typeof(int)) return DepthType.Cv32S;
+            if (t == typeof(float)) return DepthType.Cv32F;
+            if (t == typeof(double)) return DepthType.Cv64F;
+            throw new NotSupportedException("Unsupported image depth " + t.Name);
+        }
+
+        internal static OpenCvSharp.Rect Rect(Rectangle r)
+        {
+            return new OpenCvSharp.Rect(r.X, r.Y, r.Width, r.Height);
+        }
+
+        internal static OpenCvSharp.Size Size(Size s)
+        {
+            return new OpenCvSharp.Size(s.Width, s.Height);
+        }
+
+        /// <summary>
+        /// A matrix with the given channel count and depth: colour converted as OpenCV's CvtColor
+        /// does, depth converted without scaling. Returns src itself when nothing changes.
+        /// </summary>
+        internal static OpenCvSharp.Mat ToType(OpenCvSharp.Mat src, int channels, DepthType depth)
+        {
+            OpenCvSharp.Mat m = src;
+            if (src.Channels() != channels)
+            {
+                int d = src.Depth();
+                if (d != OpenCvSharp.MatType.CV_8U && d != OpenCvSharp.MatType.CV_16U && d != OpenCvSharp.MatType.CV_32F)
+                {
+                    m = new OpenCvSharp.Mat();
+                    src.ConvertTo(m, OpenCvSharp.MatType.MakeType(OpenCvSharp.MatType.CV_32F, src.Channels()));
+                }
+                var converted = new OpenCvSharp.Mat();
+                OpenCvSharp.Cv2.CvtColor(m, converted, ColorCode(src.Channels(), channels));
+                if (!ReferenceEquals(m, src)) m.Dispose();
+                m = converted;
+            }
+            if (m.Depth() != (int)depth)
+            {
+                var converted = new OpenCvSharp.Mat();
+                m.ConvertTo(converted, MatType(depth, channels));
+                if (!ReferenceEquals(m, src)) m.Dispose();
+                m = converted;
+            }
+            return m;
+        }
+
+        private static OpenCvSharp.ColorConversionCodes ColorCode(int from, int to)
+        {
+            if (from == 1 && to == 3) return OpenCvSharp.ColorConversionCodes.GRAY2BGR;
+            if (from == 1 && to == 4) return OpenCvSharp.ColorConversionCodes.GRAY2BGRA;
+            if (from == 3 && to == 1) return OpenCvSharp.ColorConversionCodes.BGR2GRAY;
+            if (from == 3 && to == 4) return OpenCvSharp.ColorConversionCodes.BGR2BGRA;
+            if (from == 4 && to == 1) return OpenCvSharp.ColorConversionCodes.BGRA2GRAY;
+            if (from == 4 && to == 3) return OpenCvSharp.ColorConversionCodes.BGRA2BGR;
+            throw new NotSupportedException("No colour conversion from " + from + " to " + to + " channels");
+        }
+
+        /// <summary>An 8-bit gray, BGR or BGRA bitmap of the matrix (other depths are converted without scaling).</summary>
+        internal static Bitmap ToBitmap(OpenCvSharp.Mat mat)
+        {
+            int ch = mat.Channels();
+            using (OpenCvSharp.Mat m8 = ToType(mat, ch, DepthType.Cv8U).Clone())
+            {
+                PixelFormat format = ch == 1 ? PixelFormat.Format8bppIndexed : ch == 3 ? PixelFormat.Format24bppRgb : PixelFormat.Format32bppArgb;
+                var bmp = new Bitmap(m8.Cols, m8.Rows, format);
+                if (ch == 1)
+                {
+                    ColorPalette palette = bmp.Palette;
+                    for (int i = 0; i < 256; i++)
+                    {
+                        palette.Entries[i] = Color.FromArgb(i, i, i);
+                    }
+                    bmp.Palette = palette;
+                }
+                BitmapData data = bmp.LockBits(new Rectangle(0, 0, m8.Cols, m8.Rows), ImageLockMode.WriteOnly, format);
+                try
+                {
+                    int rowBytes = m8.Cols * ch;
+                    var row = new byte[rowBytes];
+                    for (int y = 0; y < m8.Rows; y++)
+                    {
+                        System.Runtime.InteropServices.Marshal.Copy(m8.Ptr(y), row, 0, rowBytes);
+                        System.Runtime.InteropServices.Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, rowBytes);
+                    }
+                }
+                finally
+                {
+                    bmp.UnlockBits(data);
+                }
+                return bmp;
+            }
+        }
+    }
+}
