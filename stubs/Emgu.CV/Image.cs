@@ -41,10 +41,14 @@ namespace Emgu.CV
         {
         }
 
-        /// <summary>Loads an image file, converted to this colour and depth.</summary>
+        /// <summary>
+        /// Loads an image file, converted to this colour and depth; into bytes, deeper files are
+        /// scaled down by OpenCV's reader.
+        /// </summary>
         public Image(string fileName)
         {
-            using (OpenCvSharp.Mat loaded = OpenCvSharp.Cv2.ImRead(fileName, OpenCvSharp.ImreadModes.Unchanged))
+            OpenCvSharp.ImreadModes mode = Depth == DepthType.Cv8U ? OpenCvSharp.ImreadModes.AnyColor : OpenCvSharp.ImreadModes.AnyColor | OpenCvSharp.ImreadModes.AnyDepth;
+            using (OpenCvSharp.Mat loaded = OpenCvSharp.Cv2.ImRead(fileName, mode))
             {
                 if (loaded.Empty()) throw new ArgumentException("Unable to load image from file " + fileName);
                 Assign(loaded);

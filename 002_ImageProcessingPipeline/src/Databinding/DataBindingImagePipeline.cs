@@ -301,8 +301,9 @@ namespace Databinding
                 }
             }
 
-            // Update SelectedImage to the first image
-            Index = Images.Count > 0 ? 0 : -1;
+            // Update SelectedImage to the first image (through SelectedImage, since Index = 0 does
+            // nothing when the index already is 0)
+            if (Images.Count > 0) SelectedImage = Images[0];
             OnPropertyChanged(nameof(MaxIndex)); // Notify UI of MaxIndex change
         }
 
@@ -346,9 +347,8 @@ namespace Databinding
                 Images.Add(imagePath);
             }
 
-            // -1 is rejected by the Index setter, so an empty result keeps the previous index
-            // value.
-            Index = Images.Count > 0 ? 0 : -1;
+            // Selects the first image; an empty result keeps the previous index value.
+            if (Images.Count > 0) SelectedImage = Images[0];
 
             // Notify UI of MaxIndex change
             OnPropertyChanged(nameof(MaxIndex));

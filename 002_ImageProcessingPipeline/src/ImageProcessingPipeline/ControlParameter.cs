@@ -194,7 +194,7 @@ namespace ImageProcessingPipeline
     public class LevelClass : ControlParameter
     {
         public int Black = 0;
-        public int Middle = 0;
+        public double Middle = 0;
         public int White = 0;
     }
     /// <summary>
@@ -231,7 +231,7 @@ namespace ImageProcessingPipeline
                 {
                     ShadingEnabled = sic.ShadingEnabled,
                     BlurKernelSize = sic.BlurKernelSize,
-                    ShadingStrength = sic.ShadingEnabled ? sic.sldShading.Value : 0,
+                    ShadingStrength = sic.ShadingEnabled ? sic.sldStrength.Value : 0,
                     PercentileLow = sic.PercentileLow,
                     PercentileHigh = sic.PercentileHigh,
                     MinScale = sic.MinScale,
@@ -338,7 +338,7 @@ namespace ImageProcessingPipeline
                 return new LevelClass
                 {
                     Black = (int)levels.BlackPointSlider.Value,
-                    Middle = (int)levels.MidtoneSlider.Value,
+                    Middle = levels.MidtoneSlider.Value,
                     White = (int)levels.WhitePointSlider.Value
                 };
             }

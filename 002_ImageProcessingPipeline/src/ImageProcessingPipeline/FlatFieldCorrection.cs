@@ -23,41 +23,50 @@ namespace ImageProcessingPipeline
                 // An empty selection yields no reference image.
                 if (imagePaths.Length == 0) return null;
 
-                // Initialize the first image
-                Image<Gray, byte> firstImage = new Image<Gray, byte>(imagePaths[0]);
-                // Float accumulator sized from the first image; every later image must match this
-                // size or Accumulate throws.
-                Image<Gray, float> flatFieldAccumulator = new Image<Gray, float>(firstImage.Size);
-
-                // Accumulate images
-                foreach (string image in imagePaths)
-                {
-                    using (Image<Gray, byte> img = new Image<Gray, byte>(image))
-                    using (var img32 = img.Convert<Gray, float>())
-                    {
-                        // Sums in float so many 8-bit images never overflow. Example: 50 images at
-                        // 255 reach 12750.
-                        CvInvoke.Accumulate(img32, flatFieldAccumulator);
-                    }
-                    GC.Collect();
-                }
-
-                // Compute the average
-                flatFieldAccumulator._Mul(1.0 / imagePaths.Length);
-
-                // Example: three pixels of 100, 110 and 120 accumulate to 330, scale to 110.0,
-                // then round to byte 110.
-                var toReturn = flatFieldAccumulator.Convert<Gray, byte>().Clone();
-
-                flatFieldAccumulator.Dispose();
-                firstImage.Dispose();
-
-                GC.Collect();
-
-                return toReturn;
+                return AverageImages(imagePaths);
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// The pixel-wise average of the image files, as 8-bit gray; all must have the size of the
+        /// first.
+        /// </summary>
+        public static Image<Gray, byte> AverageImages(string[] imagePaths)
+        {
+            // Initialize the first image
+            Image<Gray, byte> firstImage = new Image<Gray, byte>(imagePaths[0]);
+            // Float accumulator sized from the first image; every later image must match this
+            // size or Accumulate throws.
+            Image<Gray, float> flatFieldAccumulator = new Image<Gray, float>(firstImage.Size);
+
+            // Accumulate images
+            foreach (string image in imagePaths)
+            {
+                using (Image<Gray, byte> img = new Image<Gray, byte>(image))
+                using (var img32 = img.Convert<Gray, float>())
+                {
+                    // Sums in float so many 8-bit images never overflow. Example: 50 images at
+                    // 255 reach 12750.
+                    CvInvoke.Accumulate(img32, flatFieldAccumulator);
+                }
+                GC.Collect();
+            }
+
+            // Compute the average
+            flatFieldAccumulator._Mul(1.0 / imagePaths.Length);
+
+            // Example: three pixels of 100, 110 and 120 accumulate to 330, scale to 110.0,
+            // then round to byte 110.
+            var toReturn = flatFieldAccumulator.Convert<Gray, byte>().Clone();
+
+            flatFieldAccumulator.Dispose();
+            firstImage.Dispose();
+
+            GC.Collect();
+
+            return toReturn;
         }
 
         public static Image<TColor, TDepth> ApplyFlatFieldCorrection<TColor, TDepth>(Image<TColor, TDepth> inputImage, Image<TColor, TDepth> flatField) where TColor : struct, IColor where TDepth : struct

@@ -1079,7 +1079,7 @@ namespace Image_Pipeline_Creator
                         case MaskPreset.BandPass:
                             {
                                 double inner = band(r - rLow);
-                                double outer = band(rHigh - r);
+                                double outer = band(r - rHigh);
                                 // outer is ≈ 1 inside rHigh and (1 - inner) is ≈ 1 outside rLow,
                                 // so their product passes the ring rLow < r < rHigh. If rHigh ≤
                                 // rLow, the ring is empty.
@@ -1090,7 +1090,7 @@ namespace Image_Pipeline_Creator
                         case MaskPreset.BandReject:
                             {
                                 double inner = band(r - rLow);
-                                double outer = band(rHigh - r);
+                                double outer = band(r - rHigh);
                                 double pass = outer * (1.0 - inner);
                                 val = 1.0 - pass;
                                 break;
@@ -1170,7 +1170,7 @@ namespace Image_Pipeline_Creator
                         int py = pt.Y;
 
                         // Peak and its point-symmetric mirror through the center
-                        System.Drawing.Point[] pList = new System.Drawing.Point[] { new System.Drawing.Point(px, py), new System.Drawing.Point(w - 1 - px, h - 1 - py) };
+                        System.Drawing.Point[] pList = new System.Drawing.Point[] { new System.Drawing.Point(px, py), new System.Drawing.Point(2 * cx - px, 2 * cy - py) };
                         foreach (var pk in pList)
                         {
                             int cx2 = pk.X, cy2 = pk.Y;

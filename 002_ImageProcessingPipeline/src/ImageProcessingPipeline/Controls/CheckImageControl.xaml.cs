@@ -36,9 +36,7 @@ namespace ImageProcessingPipeline.Controls
         }
         public void setImage(Image image)
         {
-            // This replaces the field, not the element in the tree, so the image on screen does
-            // not change.
-            imgInput = image;
+            imgInput.Source = image.Source;
         }
 
         private void MoveDown_Click(object sender, RoutedEventArgs e)
