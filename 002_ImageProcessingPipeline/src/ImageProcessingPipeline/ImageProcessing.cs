@@ -1085,9 +1085,9 @@ namespace ImageProcessingPipeline
             for (int i = 1; i < bins; i++)
             {
                 accum += hist[i];
-                // The first bin whose running total reaches lowCount becomes the low level. The
-                // scan starts at bin 1, so gray-0 pixels never count toward either cutoff.
-                if (accum >= lowCount)
+                // The first non-empty bin whose running total reaches lowCount becomes the low
+                // level. The scan starts at bin 1, so gray-0 pixels never count toward either cutoff.
+                if (hist[i] > 0 && accum >= lowCount)
                 {
                     minNonBlack = i;
                     break;
