@@ -23,8 +23,8 @@ public class EstimatedTime
         // First, get the estimated time remaining
         TimeSpan estimatedTime = EstimateTimeRemaining(remainingTasks);
 
-        // Then, format it as "00h:00m:00s"
-        return $"Estimated Time Remaining: {estimatedTime.Hours:D2}h:{estimatedTime.Minutes:D2}m:{estimatedTime.Seconds:D2}s";
+        // Then, format it as "00h:00m:00s" (whole hours, so a day or more is not dropped)
+        return $"Estimated Time Remaining: {(int)estimatedTime.TotalHours:D2}h:{estimatedTime.Minutes:D2}m:{estimatedTime.Seconds:D2}s";
     }
 
     // Record the time when a task is completed
