@@ -196,7 +196,7 @@ namespace Image_Pipeline_Creator
                         CvInvoke.Merge(vmMasked, complexMasked);
 
                         // Inverse shift
-                        ShiftDft(complexMasked);
+                        ShiftDft(complexMasked, true);
 
                         // Inverse DFT
                         CvInvoke.Dft(complexMasked, complexMasked, DxtType.InvScale, 0);
@@ -386,35 +386,33 @@ namespace Image_Pipeline_Creator
 
 
         /// <summary>
-        /// Shifts the zero-frequency component of a DFT image to the center.
+        /// Shifts the zero-frequency component of a DFT image to the center (cols / 2, rows / 2),
+        /// or back with inverse; for odd sizes the two directions differ.
         /// </summary>
-        private static void ShiftDft(Mat mat)
+        private static void ShiftDft(Mat mat, bool inverse = false)
         {
-            // Integer halves: for odd sizes the last row or column is outside all quadrants and
-            // stays in place.
-            int cx = mat.Cols / 2;
-            int cy = mat.Rows / 2;
+            // A cyclic roll by (cx, cy): forward by the integer halves, inverse by the remainders.
+            int cx = inverse ? mat.Cols - mat.Cols / 2 : mat.Cols / 2;
+            int cy = inverse ? mat.Rows - mat.Rows / 2 : mat.Rows / 2;
+            int w = mat.Cols - cx;
+            int h = mat.Rows - cy;
 
-            Rectangle tl = new Rectangle(0, 0, cx, cy);
-            Rectangle tr = new Rectangle(cx, 0, cx, cy);
-            Rectangle bl = new Rectangle(0, cy, cx, cy);
-            Rectangle br = new Rectangle(cx, cy, cx, cy);
-
-            using (Mat q0 = new Mat(mat, tl))
-            using (Mat q1 = new Mat(mat, tr))
-            using (Mat q2 = new Mat(mat, bl))
-            using (Mat q3 = new Mat(mat, br))
-            using (Mat tmp = new Mat())
+            using (Mat src = mat.Clone())
             {
-                // Swapping diagonal quadrants moves the zero frequency from the corner to (cx,
-                // cy).
-                q0.CopyTo(tmp);
-                q3.CopyTo(q0);
-                tmp.CopyTo(q3);
+                CopyBlock(src, new Rectangle(0, 0, w, h), mat, new Point(cx, cy));
+                CopyBlock(src, new Rectangle(w, 0, cx, h), mat, new Point(0, cy));
+                CopyBlock(src, new Rectangle(0, h, w, cy), mat, new Point(cx, 0));
+                CopyBlock(src, new Rectangle(w, h, cx, cy), mat, new Point(0, 0));
+            }
+        }
 
-                q1.CopyTo(tmp);
-                q2.CopyTo(q1);
-                tmp.CopyTo(q2);
+        private static void CopyBlock(Mat src, Rectangle from, Mat dst, Point to)
+        {
+            if (from.Width == 0 || from.Height == 0) return;
+            using (Mat a = new Mat(src, from))
+            using (Mat b = new Mat(dst, new Rectangle(to, from.Size)))
+            {
+                a.CopyTo(b);
             }
         }
     }
