@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using Databinding;
+using Xunit;
+
+namespace ImageProcessingPipeline.Tests
+{
+    public class DataBindingTests
+    {
+        private static readonly string[] Paths = { "/data/a.tif", "/data/b.tif", "/data/c.tif" };
+
+        private static DataBindingImagePipeline Loaded(List<string> changes)
+        {
+            var vm = new DataBindingImagePipeline();
+            vm.SelectedImageChanged += (s, e) => changes.Add(((DataBindingImagePipeline)s).SelectedImage);
+            vm.AppendImages(Paths);
+            return vm;
+        }
+
+        [Fact]
+        public void AppendImages_AddsUniquePathsAndSelectsTheFirst()
+        {
+            var changes = new List<string>();
+            DataBindingImagePipeline vm = Loaded(changes);
+
+            // Index is already 0 before the first append, yet the first image is selected and announced.
+            Assert.Equal(Paths, vm.Images);
+            Assert.Equal(0, vm.Index);
+            Assert.Equal(Paths[0], vm.SelectedImage);
+            Assert.Equal(new[] { Paths[0] }, changes);
+
+            vm.Index = 2;
+            vm.AppendImages(new[] { Paths[1], "/data/d.tif" });
+            Assert.Equal(new[] { Paths[0], Paths[1], Paths[2], "/data/d.tif" }, vm.Images);
+            Assert.Equal(3, vm.MaxIndex);
+            Assert.Equal(0, vm.Index);
+            Assert.Equal(new[] { Paths[0], Paths[2], Paths[0] }, changes);
+        }
+
+        [Fact]
+        public void Index_SelectsTheImageAtThatPositionAndNotifies()
+        {
+            var changes = new List<string>();
+            DataBindingImagePipeline vm = Loaded(changes);
+            var props = new List<string>();
+            vm.PropertyChanged += (s, e) => props.Add(e.PropertyName);
+
+            vm.Index = 1;
+
+            Assert.Equal(Paths[1], vm.SelectedImage);
+            Assert.Equal(new[] { Paths[0], Paths[1] }, changes);
+            Assert.Contains("Index", props);
+            Assert.Contains("SelectedImage", props);
+        }
+
+        [Fact]
+        public void SelectedImage_MovesTheIndexToThatImage()
+        {
+            var changes = new List<string>();
+            DataBindingImagePipeline vm = Loaded(changes);
+
+            vm.SelectedImage = Paths[2];
+
+            Assert.Equal(2, vm.Index);
+            Assert.Equal(new[] { Paths[0], Paths[2] }, changes);
+        }
+
+        [Theory]
+        [InlineData(-1)]
+        [InlineData(3)]
+        public void Index_OutsideTheListIsRefused(int index)
+        {
+            var changes = new List<string>();
+            DataBindingImagePipeline vm = Loaded(changes);
+            vm.Index = 1;
+            changes.Clear();
+
+            vm.Index = index;
+
+            Assert.Equal(1, vm.Index);
+            Assert.Equal(Paths[1], vm.SelectedImage);
+            Assert.Empty(changes);
+        }
+
+        [Fact]
+        public void Index_OnAnEmptyListSelectsNothing()
+        {
+            var vm = new DataBindingImagePipeline();
+            bool raised = false;
+            vm.SelectedImageChanged += (s, e) => raised = true;
+
+            vm.AppendImages(new string[0]);
+            vm.Index = 1;
+
+            Assert.Equal(0, vm.Index);
+            Assert.Null(vm.SelectedImage);
+            Assert.False(raised);
+        }
+    }
+}
