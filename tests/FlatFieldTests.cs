@@ -54,6 +54,34 @@ namespace ImageProcessingPipeline.Tests
         }
 
         [Fact]
+        public void AverageImages_GivesThePixelwiseMeanOfTheFiles()
+        {
+            // The flat estimate (Create Estimate) and the stack mode's illumination average files.
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "avg-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            try
+            {
+                var paths = new string[3];
+                for (int i = 0; i < 3; i++)
+                {
+                    paths[i] = System.IO.Path.Combine(dir, i + ".png");
+                    using (var img = Img.Gray(16, 8, (x, y) => 100 + 10 * i + x))
+                        img.Save(paths[i]);
+                }
+                using (var avg = FlatFieldCorrection.AverageImages(paths))
+                {
+                    Assert.Equal(new Size(16, 8), avg.Size);
+                    Assert.Equal(110, avg.Data[3, 0, 0]);
+                    Assert.Equal(125, avg.Data[3, 15, 0]);
+                }
+            }
+            finally
+            {
+                System.IO.Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void ApplyFlatFieldByMode_WithRoi_CorrectsOnlyTheRectangle()
         {
             var p = new ImageProcessing.FlatFieldParams { Mode = FlatMode.PerSliceEstimate, Strength = 1.0 };
