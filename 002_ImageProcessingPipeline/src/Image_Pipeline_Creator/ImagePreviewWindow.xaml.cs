@@ -1,4 +1,3 @@
-using System.Windows;
 using System.Windows.Media.Imaging;
 using Syncfusion.Windows.Shared;
 
@@ -21,14 +20,6 @@ namespace Image_Pipeline_Creator
         {
             PreviewImage.Source = full;
             Title = string.IsNullOrEmpty(name) ? "Preview" : name;
-        }
-
-        private void ResetView_Click(object sender, RoutedEventArgs e)
-        {
-            PreviewBorder.Reset();
-            // Reset leaves the wheel's target scale alone, so it is put back too; otherwise the
-            // next wheel step would jump to the old zoom.
-            PreviewBorder.internalZoom = 1.0;
         }
     }
 }
