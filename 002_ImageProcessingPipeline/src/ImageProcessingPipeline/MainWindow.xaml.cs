@@ -133,8 +133,9 @@ namespace ImageProcessingPipeline
                 _data.ResultImageHeight = _selectedImage.Height;
 
                 (float X, float Y) resolution = TiffResolutionHandler.Load(path);
-                double pixelUm = resolution.X > 0 ? MicronsPerResolutionUnit(path) / resolution.X : 0;
-                double pixelUmY = resolution.Y > 0 ? MicronsPerResolutionUnit(path) / resolution.Y : pixelUm;
+                double micronsPerUnit = resolution.X > 0 || resolution.Y > 0 ? MicronsPerResolutionUnit(path) : 0;
+                double pixelUm = resolution.X > 0 ? micronsPerUnit / resolution.X : 0;
+                double pixelUmY = resolution.Y > 0 ? micronsPerUnit / resolution.Y : pixelUm;
                 _data.ResultImagePixelSizeum = pixelUm;
                 _data.ResultImagePixelSizeMM = pixelUm / 1000.0;
                 _data.ResultImageWidthum = _selectedImage.Width * pixelUm;
