@@ -265,6 +265,7 @@ namespace ImageProcessingPipeline
                     break;
                 case "Histogram":
                     var histogram = new HistogramControl(id);
+                    histogram.ManipulationComplete += Adjusted;
                     histogram.RemoveRequested += Remove; histogram.MoveUp += MoveUp; histogram.MoveDown += MoveDown;
                     control = histogram;
                     break;

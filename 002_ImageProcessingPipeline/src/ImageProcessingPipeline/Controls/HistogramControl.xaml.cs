@@ -21,6 +21,7 @@ namespace ImageProcessingPipeline.Controls
         public event EventHandler RemoveRequested;
         public event EventHandler MoveUp;
         public event EventHandler MoveDown;
+        public event EventHandler<int> ManipulationComplete;
 
 
         public HistogramControl(int ID)
@@ -121,6 +122,11 @@ namespace ImageProcessingPipeline.Controls
             RemoveRequested?.Invoke(this, EventArgs.Empty);
         }
 
+
+        private void updnBins_ValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ManipulationComplete?.Invoke(this, ControlID);
+        }
 
         private void MoveDown_Click(object sender, RoutedEventArgs e)
         {
