@@ -866,7 +866,7 @@ namespace ImageProcessingPipeline
                 Iterations = p.Iterations,
                 PsfSize = p.PsfSize,
                 PsfSigma = p.Sigma,
-                MatchInputBrightness = true,
+                MatchInputBrightness = p.MatchInputBrightness,
                 OutputGamma = 1.0,
                 Denoising = DenoiseMethod.Simple,
                 DenoiseStrength = 8.0,
@@ -874,8 +874,8 @@ namespace ImageProcessingPipeline
                 ClaheClipLimit = 2.5,
                 ClaheTileGridSize = 8,
                 MicroContrastAmount = 0.0,
-                StepSize = 0.15,
-                RegularizationLambda = 0.01
+                StepSize = p.StepSize,
+                RegularizationLambda = p.RegularizationLambda
             };
 
             Image<Bgr, byte> deconvolved = null;
