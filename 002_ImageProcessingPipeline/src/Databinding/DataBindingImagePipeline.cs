@@ -202,7 +202,7 @@ namespace Databinding
         public System.Collections.ObjectModel.ObservableCollection<string> ShortenedFileNames
         {
             // Builds a new collection on every read, so it only refreshes through the
-            // PropertyChanged raised by the Images setter.
+            // PropertyChanged raised by the Images setter, LoadImages and AppendImages.
             get => new System.Collections.ObjectModel.ObservableCollection<string>(_images.Select(Path.GetFileName)); // Return only file names
         }
 
@@ -305,6 +305,7 @@ namespace Databinding
             // nothing when the index already is 0)
             if (Images.Count > 0) SelectedImage = Images[0];
             OnPropertyChanged(nameof(MaxIndex)); // Notify UI of MaxIndex change
+            OnPropertyChanged(nameof(ShortenedFileNames));
         }
 
         // Main method to load images with confirmation prompt
@@ -352,6 +353,7 @@ namespace Databinding
 
             // Notify UI of MaxIndex change
             OnPropertyChanged(nameof(MaxIndex));
+            OnPropertyChanged(nameof(ShortenedFileNames));
         }
 
         public void ClearImages()

@@ -63,12 +63,15 @@ namespace ImageProcessingPipeline
         private Image<Bgr, byte> _selectedImage;
         private Rectangle _cropRoi = Rectangle.Empty;
         private int _nextControlId;
+        // Shows the pipeline's input; placed by the window, not an added step.
+        private readonly InputControl _inputControl = new InputControl(0);
 
         public MainWindow()
         {
             InitializeComponent();
             _data.PipelineItems = new System.Collections.ObjectModel.ObservableCollection<object>();
             DataContext = _data;
+            inputHost.Content = _inputControl;
             _data.SelectedImageChanged += (_, __) => LoadSelectedImage();
             // The stack's average illumination is computed again for a changed stack.
             _data.Images.CollectionChanged += (_, __) =>
@@ -376,8 +379,9 @@ namespace ImageProcessingPipeline
             try
             {
                 using (Image<Bgr, byte> start = _cropRoi.IsEmpty ? _selectedImage.Clone() : _selectedImage.Copy(_cropRoi))
-                using (Image<Bgr, byte> result = ApplyPipeline(start, _data.PipelineItems.Count))
+                using (Image<Bgr, byte> result = ApplyPipeline(start, _data.PipelineItems.Count, _cropRoi))
                 {
+                    _inputControl.setImage(new System.Windows.Controls.Image { Source = ToBitmapSource(start) });
                     imgResult.Source = ToBitmapSource(result);
                 }
                 txtStatus.Text = "";
@@ -391,8 +395,9 @@ namespace ImageProcessingPipeline
         /// <summary>
         /// Applies the first stepCount panels of the pipeline, in order, to a copy of the input and
         /// returns the result; the display panels are shown the image as it stands at their place.
+        /// A non-empty region says which part of the full frame the input is.
         /// </summary>
-        public Image<Bgr, byte> ApplyPipeline(Image<Bgr, byte> input, int stepCount)
+        public Image<Bgr, byte> ApplyPipeline(Image<Bgr, byte> input, int stepCount, Rectangle region = default)
         {
             Image<Bgr, byte> img = input.Clone();
             for (int i = 0; i < stepCount; i++)
@@ -411,7 +416,7 @@ namespace ImageProcessingPipeline
                             fft.SetReferenceImage(gray);
                         break;
                     case FlatFieldCorrectionControl flat:
-                        img = ApplyFlatField(flat, img);
+                        img = ApplyFlatField(flat, img, region);
                         continue;
                 }
                 img = ApplySnapshot(img, ControlParameter.FromControl(item));
@@ -484,9 +489,10 @@ namespace ImageProcessingPipeline
 
         /// <summary>
         /// The flat-field step: corrects by the panel's mode and strength, with its loaded flat or
-        /// the stack's illumination, and shows the illumination used in the panel.
+        /// the stack's illumination, and shows the illumination used in the panel. Both are full
+        /// frame: for a region of the frame the step gets the same region of them.
         /// </summary>
-        private Image<Bgr, byte> ApplyFlatField(FlatFieldCorrectionControl flat, Image<Bgr, byte> img)
+        private Image<Bgr, byte> ApplyFlatField(FlatFieldCorrectionControl flat, Image<Bgr, byte> img, Rectangle region)
         {
             if (!flat.ApplyFlatField) return img;
             var p = new ImageProcessing.FlatFieldParams
@@ -495,8 +501,11 @@ namespace ImageProcessingPipeline
                 Strength = flat.Strength
             };
             _loadedFlats.TryGetValue(flat, out Image<Gray, byte> loaded);
+            Func<Image<Gray, byte>> stack = StackIllumination;
+            if (!region.IsEmpty) stack = () => { using (Image<Gray, byte> full = StackIllumination()) return full?.Copy(region); };
+            using (Image<Gray, byte> loadedRegion = region.IsEmpty ? null : loaded?.Copy(region))
             using (Image<Gray, byte> gray = img.Convert<Gray, byte>())
-            using (Image<Gray, byte> corrected = ImageProcessing.ApplyFlatFieldByMode(gray, loaded, p, StackIllumination, out Image<Gray, byte> preview))
+            using (Image<Gray, byte> corrected = ImageProcessing.ApplyFlatFieldByMode(gray, loadedRegion ?? loaded, p, stack, out Image<Gray, byte> preview))
             {
                 using (preview)
                     flat.SetIlluminationPreview(ToBitmapSource(preview));

@@ -30,9 +30,7 @@ namespace ImageProcessingPipeline.Controls
 
         public void setImage(System.Windows.Controls.Image image)
         {
-
-            // Replaces the field only; the element placed by the XAML stays where it is.
-            this.imgInput = image;
+            imgInput.Source = image.Source;
         }
 
 
