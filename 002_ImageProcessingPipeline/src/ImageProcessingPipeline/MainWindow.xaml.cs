@@ -154,13 +154,17 @@ namespace ImageProcessingPipeline
             RunPipeline();
         }
 
-        /// <summary>TIFF resolution is per inch unless the ResolutionUnit tag says centimetre.</summary>
+        /// <summary>
+        /// TIFF resolution is per inch unless the ResolutionUnit tag says centimetre; unit "none"
+        /// has no physical size, so the pixel size stays unknown (0).
+        /// </summary>
         private static double MicronsPerResolutionUnit(string tiffPath)
         {
             using (Tiff tiff = Tiff.Open(tiffPath, "r"))
             {
                 FieldValue[] unit = tiff?.GetField(TiffTag.RESOLUTIONUNIT);
-                return unit != null && (ResUnit)unit[0].ToInt() == ResUnit.CENTIMETER ? 10000.0 : 25400.0;
+                ResUnit resUnit = unit != null ? (ResUnit)unit[0].ToInt() : ResUnit.INCH;
+                return resUnit == ResUnit.CENTIMETER ? 10000.0 : resUnit == ResUnit.NONE ? 0 : 25400.0;
             }
         }
 
@@ -470,10 +474,14 @@ namespace ImageProcessingPipeline
                         return Replace(img, normalized.Convert<Bgr, byte>());
                 case FFTClass f:
                     if (!f.HasMask) return img;
-                    using (Mat mask = new Mat(f.Height, f.Width, DepthType.Cv32F, 1))
+                    using (Mat drawn = new Mat(f.Height, f.Width, DepthType.Cv32F, 1))
+                    using (Mat mask = new Mat())
                     using (Image<Gray, byte> gray = img.Convert<Gray, byte>())
                     {
-                        Marshal.Copy(f.MaskFloat01Centered, 0, mask.DataPointer, f.MaskFloat01Centered.Length);
+                        Marshal.Copy(f.MaskFloat01Centered, 0, drawn.DataPointer, f.MaskFloat01Centered.Length);
+                        // The mask was drawn at the size of the image the editor had; like
+                        // LoadMaskFromFile, it is resized to the image at this step.
+                        CvInvoke.Resize(drawn, mask, gray.Size, 0, 0, Inter.Linear);
                         using (Image<Gray, byte> filtered = FftFilter.ApplyMask(gray, mask))
                         using (Image<Bgr, byte> filteredBgr = filtered.Convert<Bgr, byte>())
                         {
