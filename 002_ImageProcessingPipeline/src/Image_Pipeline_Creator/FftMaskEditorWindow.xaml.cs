@@ -474,9 +474,6 @@ namespace Image_Pipeline_Creator
             // so a stroke always ends in MouseUp.
             SpectrumImage.CaptureMouse(); // important: keep receiving moves even if mouse leaves control
 
-            // Undo baseline BEFORE first stamp
-            PushUndo();
-
             // First stamp immediately
             PaintStamp(_downPt);
             _lastPt = _downPt;
@@ -630,15 +627,15 @@ namespace Image_Pipeline_Creator
 
         private void FillAllBlack_Click(object sender, RoutedEventArgs e)
         {
-            PushUndo();
             for (int i = 0; i < _maskBytes.Length; i++) _maskBytes[i] = 0;
+            PushUndo();
             RefreshMaskOverlay();
         }
 
         private void FillAllWhite_Click(object sender, RoutedEventArgs e)
         {
-            PushUndo();
             for (int i = 0; i < _maskBytes.Length; i++) _maskBytes[i] = 255;
+            PushUndo();
             RefreshMaskOverlay();
         }
         private bool TryMapToMaskPixel(System.Windows.Point p, out int x, out int y)
@@ -678,6 +675,8 @@ namespace Image_Pipeline_Creator
                 _isPainting = false;
                 _hasLastPt = false;
                 SpectrumImage.ReleaseMouseCapture();
+                // The finished stroke is one undo step.
+                PushUndo();
             }
         }
 
@@ -1102,11 +1101,8 @@ namespace Image_Pipeline_Creator
                                 double hw = p.BandHalfWidth * h;              // normalized -> px
                                 double bDist = Math.Abs(dy);                  // vertical frequency distance
                                 double inBand = band(bDist - hw);             // inside band -> 1
-                                // keep is ≈ 0 for r below about 0.05 * rMax and ≈ 1 beyond it.
-                                // With val = 1 - inBand * (1 - keep), the band is attenuated only
-                                // inside that small radius, and val returns to 1 farther out.
                                 double keep = 1.0 - band(r - 0.05 * rMax);    // keep away from center
-                                val = 1.0 - (inBand * (1.0 - keep));
+                                val = 1.0 - (inBand * keep);
                                 break;
                             }
                         case MaskPreset.NotchVerticalBand:
@@ -1116,7 +1112,7 @@ namespace Image_Pipeline_Creator
                                 double bDist = Math.Abs(dx);                  // horizontal frequency distance
                                 double inBand = band(bDist - hw);             // inside band -> 1
                                 double keep = 1.0 - band(r - 0.05 * rMax);    // keep away from center
-                                val = 1.0 - (inBand * (1.0 - keep));
+                                val = 1.0 - (inBand * keep);
                                 break;
                             }
                         case MaskPreset.DirectionalNotchBand:
@@ -1128,7 +1124,7 @@ namespace Image_Pipeline_Creator
                                 double inBand = band(distN - hw);
 
                                 double keep = 1.0 - band(r - 0.05 * rMax);
-                                val = 1.0 - (inBand * (1.0 - keep));
+                                val = 1.0 - (inBand * keep);
                                 break;
                             }
 
@@ -1494,7 +1490,15 @@ namespace Image_Pipeline_Creator
             int h = _maskWb.PixelHeight;
 
             MaskPreset preset = GetSelectedPreset();
-
+            // Pass all sets the mask white and Invert inverts it; the other presets multiply into it.
+            if (preset == MaskPreset.PassAll || preset == MaskPreset.Inverted)
+            {
+                for (int i = 0; i < _maskBytes.Length; i++)
+                    _maskBytes[i] = preset == MaskPreset.PassAll ? (byte)255 : (byte)(255 - _maskBytes[i]);
+                PushUndo();
+                RefreshMaskOverlay();
+                return;
+            }
 
             // Presets take their parameters from BuildPresetParamsFromUi, not from
             // BuildPresetParams.
@@ -1506,9 +1510,8 @@ namespace Image_Pipeline_Creator
             using (Emgu.CV.Mat tmp32 = new Emgu.CV.Mat(h, w, Emgu.CV.CvEnum.DepthType.Cv32F, 1))
             using (Emgu.CV.Mat tmp8 = new Emgu.CV.Mat(h, w, Emgu.CV.CvEnum.DepthType.Cv8U, 1))
             {
-                // Multiplying into the current mask means a preset can only darken it. Pass-all
-                // leaves it unchanged, and values restored to white by painting survive only until
-                // the next multiply.
+                // Multiplying into the current mask means a preset can only darken it; values
+                // restored to white by painting survive only until the next multiply.
                 Emgu.CV.CvInvoke.Multiply(uiU8, presetMask32, tmp32);
                 // ConvertTo saturates, so products are rounded into 0..255. For example, 0.5 * 0.5
                 // = 0.25 becomes 64.
@@ -1586,15 +1589,14 @@ namespace Image_Pipeline_Creator
 
         private void InvertMask_Click(object sender, RoutedEventArgs e)
         {
-            // There is nothing to invert before InitMask runs. The snapshot is pushed before
+            // There is nothing to invert before InitMask runs. The snapshot is pushed after
             // inverting.
             if (_maskBytes == null || _maskBytes.Length == 0) return;
-
-            PushUndo();
 
             // 0..255 byte mask: invert
             for (int i = 0; i < _maskBytes.Length; i++)
                 _maskBytes[i] = (byte)(255 - _maskBytes[i]);
+            PushUndo();
 
             RefreshMaskOverlay();
         }
@@ -1619,8 +1621,6 @@ namespace Image_Pipeline_Creator
                 return;
             }
 
-            PushUndo();
-
             int wPx = _maskWb.PixelWidth;
             int hPx = _maskWb.PixelHeight;
             int cx = wPx / 2;
@@ -1643,6 +1643,7 @@ namespace Image_Pipeline_Creator
                 FeatheredNotch(_maskBytes, wPx, hPx, mirrorX, mirrorY, radius, feather, paintToBlack: true);
             }
 
+            PushUndo();
             RefreshMaskOverlay();
             AnalysisText.Text = $"Auto-detect: notched {peaks.Count} peak pairs on horizontal axis.";
         }
@@ -1651,10 +1652,6 @@ namespace Image_Pipeline_Creator
         {
             if (_maskBytes == null || _maskWb == null)
                 return;
-
-            // The snapshot is pushed before the mutation. Most other edit paths push after
-            // mutating.
-            PushUndo();
 
             int w = _maskWb.PixelWidth;
             int h = _maskWb.PixelHeight;
@@ -1680,6 +1677,8 @@ namespace Image_Pipeline_Creator
                 centerKeep,
                 paintToBlack);
 
+            // The snapshot is pushed after the mutation, as on the other edit paths.
+            PushUndo();
             RefreshMaskOverlay();
 
             AnalysisText.Text =
