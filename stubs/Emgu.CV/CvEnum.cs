@@ -12,7 +12,7 @@ namespace Emgu.CV.CvEnum
 
     public enum Inter { Nearest = 0, Linear = 1, Area = 3 }
 
-    public enum NormType { MinMax = 32 }
+    public enum NormType { Inf = 1, MinMax = 32 }
 
     public enum ColorConversion { Bgr2Gray = 6, Gray2Bgr = 8 }
 

@@ -1,6 +1,7 @@
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
+using System;
 using System.Drawing;
 
 namespace ImageProcessingPipeline
@@ -37,22 +38,20 @@ namespace ImageProcessingPipeline
         // Compute Dark Channel
         private static Image<Gray, byte> ComputeDarkChannel(Image<Gray, byte> img, int windowSize)
         {
-            // CopyBlank leaves a zero border of width pad, since the loops below skip edge pixels.
             Image<Gray, byte> darkChannel = img.CopyBlank();
             int pad = windowSize / 2;
 
-            // Images narrower or shorter than windowSize skip the loop entirely and yield an
-            // all-zero dark channel.
-            for (int y = pad; y < img.Height - pad; y++)
+            // Every pixel gets a value; near the edges the window is cut to the image.
+            for (int y = 0; y < img.Height; y++)
             {
-                for (int x = pad; x < img.Width - pad; x++)
+                for (int x = 0; x < img.Width; x++)
                 {
                     // Starts at the byte maximum so any pixel in the window replaces it; with
-                    // windowSize 15 each output is the minimum of 225 pixels.
+                    // windowSize 15 each inner output is the minimum of 225 pixels.
                     double minVal = 255;
-                    for (int dy = -pad; dy <= pad; dy++)
+                    for (int dy = Math.Max(-pad, -y); dy <= Math.Min(pad, img.Height - 1 - y); dy++)
                     {
-                        for (int dx = -pad; dx <= pad; dx++)
+                        for (int dx = Math.Max(-pad, -x); dx <= Math.Min(pad, img.Width - 1 - x); dx++)
                         {
                             double pixelVal = img.Data[y + dy, x + dx, 0];
                             if (pixelVal < minVal)
@@ -73,8 +72,8 @@ namespace ImageProcessingPipeline
         {
             Image<Gray, byte> transmissionMap = darkChannel.Copy();
 
-            // Normalize dark channel before smoothing
-            CvInvoke.Normalize(transmissionMap, transmissionMap, 0, 255, NormType.MinMax);
+            // Scale the dark channel by 255 / max before smoothing
+            CvInvoke.Normalize(transmissionMap, transmissionMap, 255, 0, NormType.Inf);
 
             // Apply Gaussian blur to smooth the transmission map
             CvInvoke.GaussianBlur(transmissionMap, transmissionMap, new Size(15, 15), 5.0);
