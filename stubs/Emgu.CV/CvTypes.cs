@@ -35,29 +35,33 @@ namespace Emgu.CV
         }
 
         /// <summary>
-        /// A matrix with the given channel count and depth: colour converted as OpenCV's CvtColor
-        /// does, depth converted without scaling. Returns src itself when nothing changes.
+        /// A matrix with the given depth and then channel count: depth converted without scaling, or
+        /// with stretch as Emgu converts images into bytes (values that leave 0..255 go from their
+        /// min..max onto 0..255, one scale for all channels), colour converted as OpenCV's CvtColor
+        /// does. Returns src itself when nothing changes.
         /// </summary>
-        internal static OpenCvSharp.Mat ToType(OpenCvSharp.Mat src, int channels, DepthType depth)
+        internal static OpenCvSharp.Mat ToType(OpenCvSharp.Mat src, int channels, DepthType depth, bool stretch = false)
         {
             OpenCvSharp.Mat m = src;
-            if (src.Channels() != channels)
+            if (src.Depth() != (int)depth)
             {
-                int d = src.Depth();
-                if (d != OpenCvSharp.MatType.CV_8U && d != OpenCvSharp.MatType.CV_16U && d != OpenCvSharp.MatType.CV_32F)
+                m = new OpenCvSharp.Mat();
+                double min = 0, max = 0;
+                if (stretch && depth == DepthType.Cv8U) OpenCvSharp.Cv2.MinMaxIdx(src, out min, out max);
+                if (min < 0 || max > 255)
                 {
-                    m = new OpenCvSharp.Mat();
-                    src.ConvertTo(m, OpenCvSharp.MatType.MakeType(OpenCvSharp.MatType.CV_32F, src.Channels()));
+                    double scale = 255 / (max - min);
+                    OpenCvSharp.Cv2.ConvertScaleAbs(src, m, scale, -min * scale);
                 }
-                var converted = new OpenCvSharp.Mat();
-                OpenCvSharp.Cv2.CvtColor(m, converted, ColorCode(src.Channels(), channels));
-                if (!ReferenceEquals(m, src)) m.Dispose();
-                m = converted;
+                else
+                {
+                    src.ConvertTo(m, MatType(depth, src.Channels()));
+                }
             }
-            if (m.Depth() != (int)depth)
+            if (m.Channels() != channels)
             {
                 var converted = new OpenCvSharp.Mat();
-                m.ConvertTo(converted, MatType(depth, channels));
+                OpenCvSharp.Cv2.CvtColor(m, converted, ColorCode(m.Channels(), channels));
                 if (!ReferenceEquals(m, src)) m.Dispose();
                 m = converted;
             }

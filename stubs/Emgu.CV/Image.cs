@@ -42,22 +42,21 @@ namespace Emgu.CV
         }
 
         /// <summary>
-        /// Loads an image file, converted to this colour and depth; into bytes, deeper files are
-        /// scaled down by OpenCV's reader.
+        /// Loads an image file in its own colour and depth, then converts it to this depth and colour;
+        /// into bytes, deeper values that leave 0..255 are stretched from min..max onto 0..255.
         /// </summary>
         public Image(string fileName)
         {
-            OpenCvSharp.ImreadModes mode = Depth == DepthType.Cv8U ? OpenCvSharp.ImreadModes.AnyColor : OpenCvSharp.ImreadModes.AnyColor | OpenCvSharp.ImreadModes.AnyDepth;
-            using (OpenCvSharp.Mat loaded = OpenCvSharp.Cv2.ImRead(fileName, mode))
+            using (OpenCvSharp.Mat loaded = OpenCvSharp.Cv2.ImRead(fileName, OpenCvSharp.ImreadModes.AnyColor | OpenCvSharp.ImreadModes.AnyDepth))
             {
                 if (loaded.Empty()) throw new ArgumentException("Unable to load image from file " + fileName);
-                Assign(loaded);
+                Assign(loaded, true);
             }
         }
 
-        internal Image(OpenCvSharp.Mat mat)
+        internal Image(OpenCvSharp.Mat mat, bool stretch = false)
         {
-            Assign(mat);
+            Assign(mat, stretch);
         }
 
         public TDepth[,,] Data => _array;
@@ -125,11 +124,11 @@ namespace Emgu.CV
             _full = OpenCvSharp.Mat.FromPixelData(rows, cols, CvTypes.MatType(Depth, Channels), _handle.AddrOfPinnedObject(), cols * Channels * elementSize);
         }
 
-        /// <summary>Reallocates to the matrix's size and copies it in, converted to this colour and depth.</summary>
-        private void Assign(OpenCvSharp.Mat mat)
+        /// <summary>Reallocates to the matrix's size and copies it in, converted to this depth and colour.</summary>
+        private void Assign(OpenCvSharp.Mat mat, bool stretch = false)
         {
             Allocate(mat.Rows, mat.Cols);
-            OpenCvSharp.Mat m = CvTypes.ToType(mat, Channels, Depth);
+            OpenCvSharp.Mat m = CvTypes.ToType(mat, Channels, Depth, stretch);
             m.CopyTo(_full);
             if (!ReferenceEquals(m, mat)) m.Dispose();
         }
@@ -173,9 +172,10 @@ namespace Emgu.CV
             return new Image<TColor, TDepth>(Width, Height);
         }
 
+        /// <summary>Into bytes, deeper values that leave 0..255 are stretched from min..max onto 0..255.</summary>
         public Image<TOtherColor, TOtherDepth> Convert<TOtherColor, TOtherDepth>() where TOtherColor : struct, IColor where TOtherDepth : new()
         {
-            return new Image<TOtherColor, TOtherDepth>(GetInputMat());
+            return new Image<TOtherColor, TOtherDepth>(GetInputMat(), true);
         }
 
         public Image<TColor, TDepth> Resize(double scale, Inter interpolationType)
