@@ -84,7 +84,7 @@ namespace Emgu.CV
             }
         }
 
-        public override Mat Mat => new Mat(new OpenCvSharp.Mat(GetInputMat(), new OpenCvSharp.Rect(0, 0, Width, Height)));
+        public override Mat Mat => new Mat(new OpenCvSharp.Mat(GetInputMat(), new OpenCvSharp.Rect(0, 0, Width, Height)), this);
 
         public override OpenCvSharp.Mat GetInputMat()
         {
@@ -338,6 +338,12 @@ namespace Emgu.CV
         }
 
         public override void Dispose()
+        {
+            Release();
+            GC.SuppressFinalize(this);
+        }
+
+        ~Image()
         {
             Release();
         }

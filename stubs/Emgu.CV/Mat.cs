@@ -12,6 +12,9 @@ namespace Emgu.CV
     {
         private OpenCvSharp.Mat _mat;
 
+        /// <summary>The image whose pixels this header shows, kept alive (and so its pinned array) as long as the header.</summary>
+        private readonly object _owner;
+
         public Mat()
         {
             _mat = new OpenCvSharp.Mat();
@@ -32,9 +35,10 @@ namespace Emgu.CV
             _mat = new OpenCvSharp.Mat(mat._mat, CvTypes.Rect(roi));
         }
 
-        internal Mat(OpenCvSharp.Mat mat)
+        internal Mat(OpenCvSharp.Mat mat, object owner = null)
         {
             _mat = mat;
+            _owner = owner;
         }
 
         public int Rows => _mat.Rows;
