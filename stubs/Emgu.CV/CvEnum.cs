@@ -2,7 +2,7 @@
 // program uses, with OpenCV's own numbers so that they pass straight to OpenCvSharp4.
 namespace Emgu.CV.CvEnum
 {
-    public enum DepthType { Default = -1, Cv8U = 0, Cv16U = 2, Cv32S = 4, Cv32F = 5, Cv64F = 6 }
+    public enum DepthType { Default = -1, Cv8U = 0, Cv16U = 2, Cv32S = 4, Cv32F = 5 }
 
     public enum ThresholdType { Binary = 0, Otsu = 8 }
 

@@ -20,7 +20,6 @@ namespace Emgu.CV
             if (t == typeof(ushort)) return DepthType.Cv16U;
             if (t == typeof(int)) return DepthType.Cv32S;
             if (t == typeof(float)) return DepthType.Cv32F;
-            if (t == typeof(double)) return DepthType.Cv64F;
             throw new NotSupportedException("Unsupported image depth " + t.Name);
         }
 
@@ -71,48 +70,41 @@ namespace Emgu.CV
         private static OpenCvSharp.ColorConversionCodes ColorCode(int from, int to)
         {
             if (from == 1 && to == 3) return OpenCvSharp.ColorConversionCodes.GRAY2BGR;
-            if (from == 1 && to == 4) return OpenCvSharp.ColorConversionCodes.GRAY2BGRA;
             if (from == 3 && to == 1) return OpenCvSharp.ColorConversionCodes.BGR2GRAY;
-            if (from == 3 && to == 4) return OpenCvSharp.ColorConversionCodes.BGR2BGRA;
-            if (from == 4 && to == 1) return OpenCvSharp.ColorConversionCodes.BGRA2GRAY;
-            if (from == 4 && to == 3) return OpenCvSharp.ColorConversionCodes.BGRA2BGR;
             throw new NotSupportedException("No colour conversion from " + from + " to " + to + " channels");
         }
 
-        /// <summary>An 8-bit gray, BGR or BGRA bitmap of the matrix (other depths are converted without scaling).</summary>
+        /// <summary>An 8-bit gray or BGR bitmap of the 8-bit matrix.</summary>
         internal static Bitmap ToBitmap(OpenCvSharp.Mat mat)
         {
             int ch = mat.Channels();
-            using (OpenCvSharp.Mat m8 = ToType(mat, ch, DepthType.Cv8U).Clone())
+            PixelFormat format = ch == 1 ? PixelFormat.Format8bppIndexed : PixelFormat.Format24bppRgb;
+            var bmp = new Bitmap(mat.Cols, mat.Rows, format);
+            if (ch == 1)
             {
-                PixelFormat format = ch == 1 ? PixelFormat.Format8bppIndexed : ch == 3 ? PixelFormat.Format24bppRgb : PixelFormat.Format32bppArgb;
-                var bmp = new Bitmap(m8.Cols, m8.Rows, format);
-                if (ch == 1)
+                ColorPalette palette = bmp.Palette;
+                for (int i = 0; i < 256; i++)
                 {
-                    ColorPalette palette = bmp.Palette;
-                    for (int i = 0; i < 256; i++)
-                    {
-                        palette.Entries[i] = Color.FromArgb(i, i, i);
-                    }
-                    bmp.Palette = palette;
+                    palette.Entries[i] = Color.FromArgb(i, i, i);
                 }
-                BitmapData data = bmp.LockBits(new Rectangle(0, 0, m8.Cols, m8.Rows), ImageLockMode.WriteOnly, format);
-                try
-                {
-                    int rowBytes = m8.Cols * ch;
-                    var row = new byte[rowBytes];
-                    for (int y = 0; y < m8.Rows; y++)
-                    {
-                        System.Runtime.InteropServices.Marshal.Copy(m8.Ptr(y), row, 0, rowBytes);
-                        System.Runtime.InteropServices.Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, rowBytes);
-                    }
-                }
-                finally
-                {
-                    bmp.UnlockBits(data);
-                }
-                return bmp;
+                bmp.Palette = palette;
             }
+            BitmapData data = bmp.LockBits(new Rectangle(0, 0, mat.Cols, mat.Rows), ImageLockMode.WriteOnly, format);
+            try
+            {
+                int rowBytes = mat.Cols * ch;
+                var row = new byte[rowBytes];
+                for (int y = 0; y < mat.Rows; y++)
+                {
+                    System.Runtime.InteropServices.Marshal.Copy(mat.Ptr(y), row, 0, rowBytes);
+                    System.Runtime.InteropServices.Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, rowBytes);
+                }
+            }
+            finally
+            {
+                bmp.UnlockBits(data);
+            }
+            return bmp;
         }
     }
 }

@@ -20,9 +20,8 @@ namespace Emgu.CV
             var mats = System.Array.ConvertAll(imgs, i => i.GetInputMat());
             using (var hist = new OpenCvSharp.Mat())
             {
-                if (accumulate) GetInputMat().CopyTo(hist);
                 OpenCvSharp.Cv2.CalcHist(mats, new[] { 0 }, mask?.GetInputMat(), hist, 1, new[] { _binSize },
-                    new[] { new OpenCvSharp.Rangef(_range.Min, _range.Max) }, true, accumulate);
+                    new[] { new OpenCvSharp.Rangef(_range.Min, _range.Max) });
                 SetOutput(hist);
             }
         }

@@ -76,19 +76,11 @@ namespace Emgu.CV
             }
         }
 
-        public void CopyTo(IOutputArray m, IInputArray mask = null)
+        public void CopyTo(IOutputArray m)
         {
             using (var r = new OpenCvSharp.Mat())
             {
-                if (mask != null)
-                {
-                    m.GetInputMat().CopyTo(r);
-                    _mat.CopyTo(r, mask.GetInputMat());
-                }
-                else
-                {
-                    _mat.CopyTo(r);
-                }
+                _mat.CopyTo(r);
                 m.SetOutput(r);
             }
         }
