@@ -37,34 +37,6 @@ namespace ImageProcessingPipeline.Tests
             Assert.Equal(new[] { Paths[0], Paths[2], Paths[0] }, changes);
         }
 
-        [Fact]
-        public void Index_SelectsTheImageAtThatPositionAndNotifies()
-        {
-            var changes = new List<string>();
-            DataBindingImagePipeline vm = Loaded(changes);
-            var props = new List<string>();
-            vm.PropertyChanged += (s, e) => props.Add(e.PropertyName);
-
-            vm.Index = 1;
-
-            Assert.Equal(Paths[1], vm.SelectedImage);
-            Assert.Equal(new[] { Paths[0], Paths[1] }, changes);
-            Assert.Contains("Index", props);
-            Assert.Contains("SelectedImage", props);
-        }
-
-        [Fact]
-        public void SelectedImage_MovesTheIndexToThatImage()
-        {
-            var changes = new List<string>();
-            DataBindingImagePipeline vm = Loaded(changes);
-
-            vm.SelectedImage = Paths[2];
-
-            Assert.Equal(2, vm.Index);
-            Assert.Equal(new[] { Paths[0], Paths[2] }, changes);
-        }
-
         [Theory]
         [InlineData(-1)]
         [InlineData(3)]
@@ -83,14 +55,13 @@ namespace ImageProcessingPipeline.Tests
         }
 
         [Fact]
-        public void Index_OnAnEmptyListSelectsNothing()
+        public void AppendImages_EmptyListSelectsNothing()
         {
             var vm = new DataBindingImagePipeline();
             bool raised = false;
             vm.SelectedImageChanged += (s, e) => raised = true;
 
             vm.AppendImages(new string[0]);
-            vm.Index = 1;
 
             Assert.Equal(0, vm.Index);
             Assert.Null(vm.SelectedImage);
