@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -44,19 +46,15 @@ namespace ImageProcessingPipeline.Tests
             Assert.Equal(perTask * 10, et.EstimateTimeRemaining(10).TotalMilliseconds, 0);
         }
 
-        [Theory]
-        [InlineData(100000)]
-        [InlineData(10000000)]
-        public void String_ShowsWholeHoursMinutesAndSeconds(int remaining)
+        [Fact]
+        public void String_ShowsWholeHoursMinutesAndSeconds()
         {
+            // Entries 0 and 2 s (the clock cannot be set): one second per task, 10^7 s is 115 days 17 h 46 min 40 s.
             var et = new EstimatedTime();
-            et.RecordTaskCompletion();
-            Thread.Sleep(40);
-            et.RecordTaskCompletion();
+            typeof(EstimatedTime).GetField("taskTimes", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(et, new List<TimeSpan> { TimeSpan.Zero, TimeSpan.FromSeconds(2) });
 
-            TimeSpan t = et.EstimateTimeRemaining(remaining);
-            string expected = string.Format("Estimated Time Remaining: {0:D2}h:{1:D2}m:{2:D2}s", (int)t.TotalHours, t.Minutes, t.Seconds);
-            Assert.Equal(expected, et.GetEstimatedTimeRemainingAsString(remaining));
+            Assert.Equal("Estimated Time Remaining: 2777h:46m:40s", et.GetEstimatedTimeRemainingAsString(10000000));
         }
     }
 }
