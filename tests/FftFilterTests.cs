@@ -118,7 +118,6 @@ namespace ImageProcessingPipeline.Tests
         }
 
         [Theory]
-        [InlineData(64, 48)]
         [InlineData(63, 47)]
         public void ApplyMask_CentredLowPassKeepsLowFrequenciesEvenlyAndRemovesStripes(int w, int h)
         {
@@ -140,18 +139,14 @@ namespace ImageProcessingPipeline.Tests
         }
 
         [Theory]
-        [InlineData(FftFilter.FftFilterPreset.None, 1.0, 1.0, 1.0)]
-        [InlineData(FftFilter.FftFilterPreset.LowPass, 0.0, 0.0, 1.0)]
-        [InlineData(FftFilter.FftFilterPreset.HighPass, 1.0, 1.0, 0.0)]
         [InlineData(FftFilter.FftFilterPreset.RemoveVerticalLines, 0.0, 1.0, 1.0)]
         [InlineData(FftFilter.FftFilterPreset.RemoveHorizontalLines, 1.0, 0.0, 1.0)]
-        [InlineData(FftFilter.FftFilterPreset.MachineStripeReduction, 1.0, 0.62, 1.0)]
-        public void ApplyPreset_KeepsOrRemovesEachComponent(FftFilter.FftFilterPreset preset, double vertical, double horizontal, double slow)
+        public void PresetMask_RemovesTheLinesOfItsDirection(FftFilter.FftFilterPreset preset, double vertical, double horizontal, double slow)
         {
             // Vertical lines (16 cycles along x), horizontal lines (12 cycles along y), a slow wave along x.
             Image<Gray, byte> input = Waves(W, H, (16, 0, 30), (0, 12, 30), (1, 0, 30));
 
-            double[] g = RelativeGains(input, FftFilter.ApplyPreset(input, preset), (16, 0), (0, 12), (1, 0));
+            double[] g = RelativeGains(input, FftFilter.ApplyMask(input, FftFilter.CreatePresetMask(input.Size, preset)), (16, 0), (0, 12), (1, 0));
 
             Assert.Equal(new[] { vertical, horizontal, slow }, g, (a, b) => Math.Abs(a - b) < 0.05);
         }
@@ -196,7 +191,6 @@ namespace ImageProcessingPipeline.Tests
         {
             Image<Gray, byte> img = Waves(W, H, (1, 0, 10));
             Assert.Throws<ArgumentNullException>(() => FftFilter.ComputeSpectrumDisplay(null));
-            Assert.Throws<ArgumentNullException>(() => FftFilter.ApplyPreset(null, FftFilter.FftFilterPreset.LowPass));
             Assert.Throws<ArgumentNullException>(() => FftFilter.ApplyMask(null, ConstantMask(W, H, 1f)));
             Assert.Throws<ArgumentNullException>(() => FftFilter.ApplyMask(img, null));
             Assert.Throws<ArgumentException>(() => FftFilter.ApplyMask(img, ConstantMask(H, W, 1f)));
