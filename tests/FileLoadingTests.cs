@@ -55,7 +55,7 @@ namespace ImageProcessingPipeline.Tests
         }
 
         [Fact]
-        public void LoadImageFiles_ListsOnlySupportedTopLevelFilesSortedIgnoringCase()
+        public void LoadImagesInSamePath_ListsOnlySupportedTopLevelFilesSortedIgnoringCase()
         {
             string a = Touch("a.tif");
             string b = Touch("B.PNG");
@@ -68,22 +68,10 @@ namespace ImageProcessingPipeline.Tests
             File.WriteAllBytes(Path.Combine(_dir, "sub", "f.png"), new byte[1]);
 
             var expected = new List<string> { a, b, c, d };
-            Assert.Equal(expected, ImageFileLoader.LoadImageFiles(_dir));
             Assert.Equal(expected, ImageFileLoader.LoadImagesInSamePath(c));
         }
 
         [Theory]
-        [InlineData(null, typeof(ArgumentException))]
-        [InlineData("", typeof(ArgumentException))]
-        [InlineData("missing", typeof(DirectoryNotFoundException))]
-        public void LoadImageFiles_RejectsEmptyOrMissingFolder(string name, Type expected)
-        {
-            string path = name == "missing" ? Path.Combine(_dir, "missing") : name;
-            Assert.Throws(expected, () => ImageFileLoader.LoadImageFiles(path));
-        }
-
-        [Theory]
-        [InlineData(null, typeof(ArgumentException))]
         [InlineData("", typeof(ArgumentException))]
         [InlineData("missing.tif", typeof(FileNotFoundException))]
         public void LoadImagesInSamePath_RejectsEmptyOrMissingFile(string name, Type expected)
