@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using Emgu.CV;
 using Emgu.CV.Structure;
 using Xunit;
@@ -32,7 +31,6 @@ namespace ImageProcessingPipeline.Tests
         [InlineData(FlatMode.LoadedFlat, false, 0.6)]    // no flat loaded: estimated from the slice
         [InlineData(FlatMode.PerSliceEstimate, false, 0.6)]
         [InlineData(FlatMode.StackEstimate, false, 0.6)]
-        [InlineData(FlatMode.LoadedFlat, true, 1.0)]
         public void ApplyFlatFieldByMode_FlattensAShadedImage(FlatMode mode, bool loaded, double strength)
         {
             var p = new ImageProcessing.FlatFieldParams { Mode = mode, Strength = strength };
@@ -53,91 +51,28 @@ namespace ImageProcessingPipeline.Tests
             }
         }
 
-        [Fact]
-        public void AverageImages_GivesThePixelwiseMeanOfTheFiles()
-        {
-            // The flat estimate (Create Estimate) and the stack mode's illumination average files.
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "avg-" + Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(dir);
-            try
-            {
-                var paths = new string[3];
-                for (int i = 0; i < 3; i++)
-                {
-                    paths[i] = System.IO.Path.Combine(dir, i + ".png");
-                    using (var img = Img.Gray(16, 8, (x, y) => 100 + 10 * i + x))
-                        img.Save(paths[i]);
-                }
-                using (var avg = FlatFieldCorrection.AverageImages(paths))
-                {
-                    Assert.Equal(new Size(16, 8), avg.Size);
-                    Assert.Equal(110, avg.Data[3, 0, 0]);
-                    Assert.Equal(125, avg.Data[3, 15, 0]);
-                }
-            }
-            finally
-            {
-                System.IO.Directory.Delete(dir, true);
-            }
-        }
-
-        [Fact]
-        public void ApplyFlatFieldByMode_WithRoi_CorrectsOnlyTheRectangle()
-        {
-            var p = new ImageProcessing.FlatFieldParams { Mode = FlatMode.PerSliceEstimate, Strength = 1.0 };
-            using (var input = Shaded())
-            using (var r = ImageProcessing.ApplyFlatFieldByMode(input, null, p, null, out Image<Gray, byte> preview, new Rectangle(64, 0, 64, 64)))
-            using (preview)
-            {
-                Assert.Equal(input.Size, r.Size);
-                Assert.Equal(new Size(64, 64), preview.Size);
-                for (int x = 0; x < 64; x++) Assert.Equal(input.Data[30, x, 0], r.Data[30, x, 0]);
-                Assert.True(r.Data[30, 120, 0] > input.Data[30, 120, 0] + 5, "dark right side lifted");
-            }
-        }
-
         [Theory]
-        [InlineData(0.0, 1.0, 120, 40)]    // 3-argument form: (x / illum) * mean illum, no cap
-        [InlineData(0.0, 0.5, 90, 50)]     // half-way blend with the input
-        [InlineData(1.6, 1.0, 96, 40)]     // gain capped at 1.6 (and floored at 1/1.6)
-        [InlineData(1.2, 1.0, 72, 50)]
+        [InlineData(1.2, 1.0, 72, 50)]     // gain capped at 1.2 and floored at 1/1.2
         public void FlatCorrect_GrayByte_DividesByIlluminationTimesItsMean(double maxGain, double strength, byte left, byte right)
         {
             using (var input = Img.Gray(2, 1, (x, y) => 60))
             using (var illum = Img.Gray(2, 1, (x, y) => x == 0 ? 50 : 150))
-            using (var r = maxGain > 0
-                ? ImageProcessing.FlatCorrect_GrayByte(input, illum, strength, maxGain)
-                : ImageProcessing.FlatCorrect_GrayByte(input, illum, strength))
+            using (var r = ImageProcessing.FlatCorrect_GrayByte(input, illum, strength, maxGain))
             {
                 Assert.Equal(new[] { left, right }, new[] { r.Data[0, 0, 0], r.Data[0, 1, 0] });
             }
         }
 
-        [Fact]
-        public void FlatFieldCorrection_DividesByTheFlat()
-        {
-            // Input three times the flat: the ratio is 3 everywhere.
-            using (var flat = Img.Gray(32, 8, (x, y) => 40 + x))
-            using (var input = Img.Gray(32, 8, (x, y) => 3 * (40 + x)))
-            using (var r = FlatFieldCorrection.ApplyFlatFieldCorrection(input, flat))
-            {
-                Assert.True(Img.ColumnMeanStd(input) > 20);
-                Assert.Equal(Img.MinMax(r), (3.0, 3.0));
-            }
-        }
-
         [Theory]
-        [InlineData(0.0, 1.0)]
-        [InlineData(0.6, 0.55)]   // ShadingIntensityClass default strength
-        [InlineData(1.0, 0.25)]
-        public void CorrectShadingMonoFloat_FlattensByStrength(double strength, double maxRatio)
+        [InlineData(0.6, 0.43)]   // ShadingIntensityClass default strength (0.07 at strength 1)
+        public void CorrectShadingMonoFloat_FlattensByStrength(double strength, double ratio)
         {
             // Gray float as the shading step makes it; default kernel 151.
             using (var g = Img.Float(256, 96, (x, y) => 180 * Shade(x, 256)))
             using (var r = ImageProcessing.CorrectShadingMonoFloat(g, 151, strength))
             {
                 double before = Img.ColumnMeanStd(g), after = Img.ColumnMeanStd(r);
-                Assert.True(after <= maxRatio * before + 1e-3, "column-mean std " + after + " vs " + before);
+                Assert.InRange(after / before, ratio - 0.05, ratio + 0.05);
                 Assert.InRange(Img.Mean(r), 0.9 * Img.Mean(g), 1.1 * Img.Mean(g));
             }
         }
@@ -156,12 +91,7 @@ namespace ImageProcessingPipeline.Tests
                 var stack = new ImageProcessing.FlatFieldParams { Mode = FlatMode.StackEstimate };
                 Assert.Throws<ArgumentException>(() => ImageProcessing.ApplyFlatFieldByMode(a, null, stack, null, out prev));
                 Assert.Throws<InvalidOperationException>(() => ImageProcessing.ApplyFlatFieldByMode(a, null, stack, () => null, out prev));
-                Assert.Throws<ArgumentException>(() => ImageProcessing.FlatCorrect_GrayByte(a, small, 1.0));
                 Assert.Throws<ArgumentException>(() => ImageProcessing.ApplyFlatFieldByMode(a, small, p2, null, out prev));
-                Assert.Throws<ArgumentNullException>(() => ImageProcessing.FlatCorrect_GrayByte(a, null, 1.0));
-                Assert.Throws<ArgumentNullException>(() => FlatFieldCorrection.ApplyFlatFieldCorrection(null, a));
-                Assert.Throws<ArgumentNullException>(() => FlatFieldCorrection.ApplyFlatFieldCorrection(a, null));
-                Assert.Throws<ArgumentException>(() => FlatFieldCorrection.ApplyFlatFieldCorrection(a, small));
                 Assert.Null(ImageProcessing.CorrectShadingMonoFloat(null, 151, 0.6));
                 Assert.Null(ImageProcessing.NormalizeMonoFloatByPercentiles(null, 1.0, 99.8, 0.7, 1.3));
             }

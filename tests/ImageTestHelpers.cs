@@ -88,11 +88,5 @@ namespace ImageProcessingPipeline.Tests
             for (int x = 0; x < w; x++) v += (m[x] - avg) * (m[x] - avg) / w;
             return Math.Sqrt(v);
         }
-
-        public static (double Min, double Max) MinMax(Image<Gray, byte> img)
-        {
-            img.MinMax(out double[] mn, out double[] mx, out _, out _);
-            return (mn[0], mx[0]);
-        }
     }
 }
