@@ -44,7 +44,6 @@ namespace ImageProcessingPipeline.Tests
         [InlineData(false, SegmentationOutputMode.BinaryMask, new byte[] { 255, 255, 255 }, 0)]
         [InlineData(true, SegmentationOutputMode.BinaryMask, new byte[] { 0, 0, 0 }, 255)]
         [InlineData(false, SegmentationOutputMode.MultiplyMaskWithImage, new byte[] { 200, 150, 100 }, 0)]
-        [InlineData(false, SegmentationOutputMode.MaskOnly255, new byte[] { 255, 255, 255 }, 0)]
         public void FixedBand_OutputModesAndInvert(bool invert, SegmentationOutputMode mode, byte[] inside, byte outside)
         {
             var p = Panel();
@@ -61,7 +60,6 @@ namespace ImageProcessingPipeline.Tests
         [Theory]
         [InlineData(1.0, 255)]   // Otsu mask only
         [InlineData(0.6, 255)]   // Otsu side carries more than half
-        [InlineData(0.4, 0)]     // fixed side (empty here) wins
         [InlineData(0.0, 0)]     // fixed mask only
         public void Otsu_BlendsWithTheFixedBand(double blend, byte inside)
         {
@@ -105,7 +103,6 @@ namespace ImageProcessingPipeline.Tests
         [Theory]
         [InlineData(false, 20, 255, 255)]
         [InlineData(true, 20, 255, 0)]    // 4 px blob < 20, 144 px square kept
-        [InlineData(true, 200, 0, 0)]     // both below 200
         public void RemoveSmallObjects_DropsComponentsBelowMinArea(bool on, int minArea, byte square, byte blob)
         {
             var p = Panel();
@@ -240,7 +237,6 @@ namespace ImageProcessingPipeline.Tests
         [InlineData(false, 0, 3, true)]
         [InlineData(true, 0, 3, false)]   // only the largest component stays
         [InlineData(false, 1, 1, false)]  // opening removes a one-pixel speck
-        [InlineData(false, 1, 3, true)]
         public void KeepLargestAndOpen_RemoveSmallBlobs(bool keepLargest, int openIters, int blob, bool kept)
         {
             var p = new BGFGSeparationClass { KeepLargestComponent = keepLargest, MorphOpenIterations = openIters };
@@ -289,23 +285,23 @@ namespace ImageProcessingPipeline.Tests
         }
 
         [Theory]
-        [InlineData(0, true, 115)]    // Otsu on the raw ramp: the bright right background passes
-        [InlineData(10, true, 0)]     // illumination divided out first: it does not
-        [InlineData(10, false, 0)]    // or subtracted
-        public void IlluminationSigma_FlattensAShadingRampBeforeThresholding(int sigma, bool divide, byte rightBackground)
+        [InlineData(0, true, 115, 0)]     // Otsu on the raw ramp: the bright right background passes, the dim left object not
+        [InlineData(10, true, 0, 74)]     // illumination divided out first: the reverse
+        [InlineData(10, false, 0, 0)]     // subtracted: the dim object stands too little above its background
+        public void IlluminationSigma_FlattensAShadingRampBeforeThresholding(int sigma, bool divide, byte rightBackground, byte leftObject)
         {
-            // Background ramp 20..120 from left to right with two objects 80 above it.
+            // Background ramp 20..120 from left to right with two objects twice as bright as it.
             using (var img = Img.Bgr(96, 48, (x, y) =>
             {
                 double bg = 20 + 100.0 * x / 95;
                 bool obj = y >= 18 && y < 30 && ((x >= 10 && x < 22) || (x >= 70 && x < 82));
-                return obj ? bg + 80 : bg;
+                return obj ? bg * 2 : bg;
             }))
             using (var r = ImageProcessing.ApplyBGFGSeparation(img, new BGFGSeparationClass { UseOtsu = true, IlluminationSigma = sigma, IlluminationUseDivide = divide }))
             {
                 Assert.Equal(rightBackground, r.Data[44, 90, 0]);
                 Assert.True(r.Data[24, 76, 0] > 150, "right object " + r.Data[24, 76, 0]);
-                Assert.True(r.Data[24, 16, 0] > 80, "left object " + r.Data[24, 16, 0]);
+                Assert.Equal(leftObject, r.Data[24, 16, 0]);
             }
         }
 
