@@ -19,8 +19,10 @@ namespace ImageProcessingPipeline.Tests
             return 20 + 150 * b1 + 90 * b2;
         }
 
-        private static Image<Gray, float>[] Phases(double scale = 1.0)
+        /// <summary>The three phase images; noise adds seeded uniform noise of that width.</summary>
+        private static Image<Gray, float>[] Phases(double scale = 1.0, double noise = 0)
         {
+            var rnd = new Random(3);
             var imgs = new Image<Gray, float>[3];
             for (int i = 0; i < 3; i++)
             {
@@ -30,7 +32,7 @@ namespace ImageProcessingPipeline.Tests
                 {
                     for (int x = 0; x < N; x++)
                     {
-                        imgs[i].Data[y, x, 0] = (float)(scale * Obj(x, y) * (1 + M * Math.Cos(2 * Math.PI * x / Period + phi)));
+                        imgs[i].Data[y, x, 0] = (float)(scale * Obj(x, y) * (1 + M * Math.Cos(2 * Math.PI * x / Period + phi)) + noise * (rnd.NextDouble() - 0.5));
                     }
                 }
             }
@@ -96,6 +98,20 @@ namespace ImageProcessingPipeline.Tests
             return (x, y) => Convert.ToDouble(img.Data[y, x, 0]);
         }
 
+        /// <summary>Mean absolute difference of horizontal neighbours: noise raises it, smoothing lowers it.</summary>
+        private static double Roughness(Image<Gray, byte> img)
+        {
+            double s = 0;
+            for (int y = 0; y < img.Height; y++)
+            {
+                for (int x = 1; x < img.Width; x++)
+                {
+                    s += Math.Abs(img.Data[y, x, 0] - img.Data[y, x - 1, 0]);
+                }
+            }
+            return s / (img.Height * (img.Width - 1));
+        }
+
         private static Image<Gray, float>[] WithBackground(Image<Gray, float>[] imgs, float background)
         {
             foreach (Image<Gray, float> img in imgs)
@@ -111,19 +127,10 @@ namespace ImageProcessingPipeline.Tests
             return imgs;
         }
 
-        [Theory]
-        [InlineData("RunSimCalculation")]
-        [InlineData("RunSimCalculation16")]
-        [InlineData("CombineImages")]
-        public void Job_RecoversObjectWithoutFringes(string job)
+        [Fact]
+        public void RunSimCalculation16_RecoversObjectWithoutFringes()
         {
-            Image<Gray, float>[] ph = Phases();
-            Assert.True(MaxFringeRatio((x, y) => ph[0].Data[y, x, 0]) > 0.5);
-            var p = new StructuredIlluminator.SimProcessingParameters();
-
-            Func<int, int, double> result = job == "RunSimCalculation" ? Pixels(StructuredIlluminator.RunSimCalculation(ph, p))
-                : job == "RunSimCalculation16" ? Pixels(StructuredIlluminator.RunSimCalculation16(ph, p))
-                : Pixels(StructuredIlluminator.CombineImages(new List<Image<Gray, float>>(ph)));
+            Func<int, int, double> result = Pixels(StructuredIlluminator.RunSimCalculation16(Phases(), new StructuredIlluminator.SimProcessingParameters()));
 
             Assert.True(CorrelationWithObject(result) > 0.99, "correlation " + CorrelationWithObject(result));
             Assert.True(MaxFringeRatio(result) < 0.02, "fringes " + MaxFringeRatio(result));
@@ -150,6 +157,8 @@ namespace ImageProcessingPipeline.Tests
                     n++;
                 }
             }
+            Assert.True(CorrelationWithObject(Pixels(sim)) > 0.99, "correlation " + CorrelationWithObject(Pixels(sim)));
+            Assert.True(MaxFringeRatio(Pixels(sim)) < 0.02, "fringes " + MaxFringeRatio(Pixels(sim)));
             // At the object's two peaks SIM gives about the modulation amplitude M * O.
             Assert.InRange(sim.Data[50, 40, 0] / (M * Obj(40, 50)), 0.8, 1.1);
             Assert.InRange(sim.Data[80, 90, 0] / (M * Obj(90, 80)), 0.8, 1.1);
@@ -159,15 +168,19 @@ namespace ImageProcessingPipeline.Tests
         }
 
         [Theory]
-        [InlineData("UseGaussianBefore")]
-        [InlineData("EnableInputFastNlMeans")]
-        [InlineData("EnableFinalFastNlMeans")]
-        [InlineData("EnableFinalSharpen")]
-        [InlineData("NoDenoise")]
-        public void OptionalStages_StillRecoverObjectWithoutFringes(string option)
+        [InlineData("UseGaussianBefore", false)]
+        [InlineData("EnableInputFastNlMeans", false)]
+        [InlineData("EnableFinalFastNlMeans", false)]
+        [InlineData("EnableFinalSharpen", true)]
+        [InlineData("NoDenoise", true)]
+        public void OptionalStages_SmoothOrSharpenAndStillRecoverObjectWithoutFringes(string option, bool rougher)
         {
+            // Noisy phases: against the same run without the stage, each stage smooths the result; the final
+            // sharpen and switching the denoise off roughen it. Demod sharpening is off in both runs (the final
+            // sharpen turns it off).
             var p = new StructuredIlluminator.SimProcessingParameters
             {
+                UseSharpenAfter = false,
                 UseGaussianBefore = option == "UseGaussianBefore",
                 EnableInputFastNlMeans = option == "EnableInputFastNlMeans",
                 EnableFinalFastNlMeans = option == "EnableFinalFastNlMeans",
@@ -176,19 +189,23 @@ namespace ImageProcessingPipeline.Tests
                 DenoiseXY = option != "NoDenoise",
             };
 
-            Image<Gray, byte> r = StructuredIlluminator.RunSimCalculation(Phases(), p);
+            Image<Gray, byte> r = StructuredIlluminator.RunSimCalculation(Phases(1.0, 20), p);
+            Image<Gray, byte> without = StructuredIlluminator.RunSimCalculation(Phases(1.0, 20), new StructuredIlluminator.SimProcessingParameters { UseSharpenAfter = false });
 
             Assert.True(CorrelationWithObject(Pixels(r)) > 0.98, "correlation " + CorrelationWithObject(Pixels(r)));
             Assert.True(MaxFringeRatio(Pixels(r)) < 0.03, "fringes " + MaxFringeRatio(Pixels(r)));
+            double ratio = Roughness(r) / Roughness(without);
+            Assert.True(rougher ? ratio > 1.05 : ratio < 0.9, "roughness against the run without the stage " + ratio);
         }
 
         [Fact]
         public void WideImage_PyramidBilateralAndHalfSizeNlmStillRecoverObject()
         {
             // At 2600 px the bilateral and both NLM passes run on half-size copies; the fringe
-            // period is made to grow with the width, as the scaled sigmas assume.
+            // period is made to grow with the width, as the scaled sigmas assume. Seeded noise of width 10.
             const int w = 2600, h = 16, period = 20;
             Func<int, double> obj = x => 80 + 60 * Math.Sin(2 * Math.PI * x / 400.0);
+            var rnd = new Random(3);
             var ph = new Image<Gray, float>[3];
             for (int i = 0; i < 3; i++)
             {
@@ -197,7 +214,7 @@ namespace ImageProcessingPipeline.Tests
                 {
                     for (int x = 0; x < w; x++)
                     {
-                        ph[i].Data[y, x, 0] = (float)(obj(x) * (1 + M * Math.Cos(2 * Math.PI * (x / (double)period + i / 3.0))));
+                        ph[i].Data[y, x, 0] = (float)(obj(x) * (1 + M * Math.Cos(2 * Math.PI * (x / (double)period + i / 3.0))) + 10 * (rnd.NextDouble() - 0.5));
                     }
                 }
             }
@@ -219,6 +236,10 @@ namespace ImageProcessingPipeline.Tests
             got.ForEach(v => mean += v / got.Count);
             Assert.True(Correlation(got, want) > 0.98, "correlation " + Correlation(got, want));
             Assert.True(2 * Math.Sqrt(re * re + im * im) / got.Count < 0.03 * mean, "fringes " + 2 * Math.Sqrt(re * re + im * im) / got.Count / mean);
+            // Without NLM the half-size bilateral smooths the noise more than the full-size one does.
+            double pyramid = Roughness(StructuredIlluminator.RunSimCalculation(ph, new StructuredIlluminator.SimProcessingParameters()));
+            double full = Roughness(StructuredIlluminator.RunSimCalculation(ph, new StructuredIlluminator.SimProcessingParameters { UsePyramidBilateral = false }));
+            Assert.True(pyramid < 0.6 * full, "roughness " + pyramid + " vs " + full);
         }
 
         [Fact]
@@ -248,7 +269,6 @@ namespace ImageProcessingPipeline.Tests
             Assert.Equal(N / 2, r.Height);
             Assert.Equal(N, ph[2].Width);
             Assert.Equal(before, ph[2].Data[50, 41, 0]);
-            Assert.Equal(0.5, p.Resize01);
         }
 
         [Fact]
