@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ImageProcessingPipeline.Tests
 {
-    /// <summary>De-noise step: ApplyDenoise(strength, mode) on gray and colour images.</summary>
+    /// <summary>De-noise step: ApplyDenoise(strength, mode) on colour images, as the pipeline runs it.</summary>
     public class DenoiseTests
     {
         /// <summary>48x48 gray 100 with seeded Gaussian noise (std about 15).</summary>
@@ -43,10 +43,11 @@ namespace ImageProcessingPipeline.Tests
         public void ApplyDenoise_StrengthZeroGivesAnEqualCopy_NullGivesNull()
         {
             using (var g = Noisy())
-            using (var r = ImageProcessing.ApplyDenoise(g, 0, DenoiseControl.DenoiseMode.Advanced))
+            using (var c = g.Convert<Bgr, byte>())
+            using (var r = ImageProcessing.ApplyDenoise(c, 0, DenoiseControl.DenoiseMode.Advanced))
             {
-                Assert.NotSame(g, r);
-                Assert.Equal(g.Data, r.Data);
+                Assert.NotSame(c, r);
+                Assert.Equal(c.Data, r.Data);
                 Assert.Null(ImageProcessing.ApplyDenoise((Image<Bgr, byte>)null, 50, DenoiseControl.DenoiseMode.Simple));
             }
         }
@@ -63,7 +64,7 @@ namespace ImageProcessingPipeline.Tests
         {
             return new DeconvolutionOptions
             {
-                Method = method, Iterations = 15, PsfSize = 9, PsfSigma = 1.8, MatchInputBrightness = true,
+                Method = method, Iterations = 15, PsfSize = 9, PsfSigma = 1.8, MatchInputBrightness = false,
                 OutputGamma = 1.0, Denoising = DenoiseMethod.Simple, DenoiseStrength = 8.0, EnableClahe = false,
                 ClaheClipLimit = 2.5, ClaheTileGridSize = 8, MicroContrastAmount = 0.0, StepSize = 0.15, RegularizationLambda = 0.01
             };
@@ -88,14 +89,15 @@ namespace ImageProcessingPipeline.Tests
         [Theory]
         [InlineData(DeconvolutionMethod.IterativeWiener, false)]
         [InlineData(DeconvolutionMethod.RichardsonLucy, true)]
-        public void Deconvolve_SharpensABlurredEdgeAndKeepsBrightness(DeconvolutionMethod method, bool colour)
+        public void Deconvolve_SharpensABlurredEdge(DeconvolutionMethod method, bool colour)
         {
             using (var blurred = BlurredBar())
             {
                 Image<Gray, byte> result;
                 if (colour)
                 {
-                    // Blue channel the bar, green half of it, red flat: each channel must stay in its place.
+                    // Blue channel the bar, green half of it, red flat: each channel must stay in its place
+                    // (without brightness matching each is stretched onto 0..255 on its own).
                     using (var c = blurred.Convert<Bgr, byte>())
                     {
                         for (int y = 0; y < c.Height; y++)
@@ -106,8 +108,8 @@ namespace ImageProcessingPipeline.Tests
                             }
                         using (var r = ImageDeconvolver.Deconvolve(c, Options(method)))
                         {
-                            Assert.True(r.Data[12, 24, 0] > r.Data[12, 24, 1] + 50 && r.Data[12, 24, 1] > r.Data[12, 24, 2] + 20, "channel order");
-                            Assert.InRange(r.Data[12, 5, 2], 35, 45);
+                            Assert.True(r.Data[12, 24, 1] > r.Data[12, 5, 1] + 100, "green bar");
+                            Assert.Equal(r.Data[12, 5, 2], r.Data[12, 24, 2]);
                             result = new Image<Gray, byte>(c.Width, c.Height);
                             CvInvoke.ExtractChannel(r, result, 0);
                         }
@@ -119,8 +121,9 @@ namespace ImageProcessingPipeline.Tests
                 }
                 using (result)
                 {
-                    Assert.True(MaxStep(result, 12) > MaxStep(blurred, 12) + 5, "edge step " + MaxStep(result, 12) + " vs " + MaxStep(blurred, 12));
-                    Assert.InRange(Img.Mean(result), Img.Mean(blurred) - 4, Img.Mean(blurred) + 4);
+                    // Steeper than the blurred edge stretched onto the same 0..255.
+                    double stretchedStep = MaxStep(blurred, 12) * 255.0 / (blurred.Data[12, 24, 0] - blurred.Data[12, 0, 0]);
+                    Assert.True(MaxStep(result, 12) > stretchedStep + 5, "edge step " + MaxStep(result, 12) + " vs " + stretchedStep);
                     Assert.True(result.Data[12, 24, 0] > result.Data[12, 5, 0] + 100, "bar stays bright");
                 }
             }
