@@ -30,7 +30,12 @@ namespace ImageProcessingPipeline.Tests
             Assert.Equal(new[] { Paths[0] }, changes);
 
             vm.Index = 2;
+            var notified = new List<string>();
+            vm.PropertyChanged += (s, e) => notified.Add(e.PropertyName);
             vm.AppendImages(new[] { Paths[1], "/data/d.tif" });
+            // The list shows the file names, refreshed on every append.
+            Assert.Contains(nameof(vm.ShortenedFileNames), notified);
+            Assert.Equal(new[] { "a.tif", "b.tif", "c.tif", "d.tif" }, vm.ShortenedFileNames);
             Assert.Equal(new[] { Paths[0], Paths[1], Paths[2], "/data/d.tif" }, vm.Images);
             Assert.Equal(3, vm.MaxIndex);
             Assert.Equal(0, vm.Index);
