@@ -168,15 +168,18 @@ namespace ImageProcessingPipeline
             }
         }
 
-        /// <summary>The stack's illumination for the flat field's stack mode: the average of its images.</summary>
-        private Image<Gray, byte> StackIllumination()
+        /// <summary>
+        /// The stack's illumination for the flat field's stack mode: the average of its images, or
+        /// the given region of it.
+        /// </summary>
+        private Image<Gray, byte> StackIllumination(Rectangle region)
         {
             if (_data.Images.Count == 0) return null;
             if (_stackIllumination == null)
             {
                 _stackIllumination = FlatFieldCorrection.AverageImages(new List<string>(_data.Images).ToArray());
             }
-            return _stackIllumination.Clone();
+            return region.IsEmpty ? _stackIllumination.Clone() : _stackIllumination.Copy(region);
         }
 
         #endregion
@@ -509,11 +512,9 @@ namespace ImageProcessingPipeline
                 Strength = flat.Strength
             };
             _loadedFlats.TryGetValue(flat, out Image<Gray, byte> loaded);
-            Func<Image<Gray, byte>> stack = StackIllumination;
-            if (!region.IsEmpty) stack = () => { using (Image<Gray, byte> full = StackIllumination()) return full?.Copy(region); };
             using (Image<Gray, byte> loadedRegion = region.IsEmpty ? null : loaded?.Copy(region))
             using (Image<Gray, byte> gray = img.Convert<Gray, byte>())
-            using (Image<Gray, byte> corrected = ImageProcessing.ApplyFlatFieldByMode(gray, loadedRegion ?? loaded, p, stack, out Image<Gray, byte> preview))
+            using (Image<Gray, byte> corrected = ImageProcessing.ApplyFlatFieldByMode(gray, loadedRegion ?? loaded, p, () => StackIllumination(region), out Image<Gray, byte> preview))
             {
                 using (preview)
                     flat.SetIlluminationPreview(ToBitmapSource(preview));

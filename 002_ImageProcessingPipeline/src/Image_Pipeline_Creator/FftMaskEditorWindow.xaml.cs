@@ -1491,12 +1491,14 @@ namespace Image_Pipeline_Creator
 
             MaskPreset preset = GetSelectedPreset();
             // Pass all sets the mask white and Invert inverts it; the other presets multiply into it.
-            if (preset == MaskPreset.PassAll || preset == MaskPreset.Inverted)
+            if (preset == MaskPreset.PassAll)
             {
-                for (int i = 0; i < _maskBytes.Length; i++)
-                    _maskBytes[i] = preset == MaskPreset.PassAll ? (byte)255 : (byte)(255 - _maskBytes[i]);
-                PushUndo();
-                RefreshMaskOverlay();
+                FillAllWhite_Click(sender, e);
+                return;
+            }
+            if (preset == MaskPreset.Inverted)
+            {
+                InvertMask_Click(sender, e);
                 return;
             }
 
