@@ -56,7 +56,7 @@ namespace ImageProcessingPipeline.Tests
     /// <summary>
     /// Deconvolution step. ApplyDeconvolution takes a MainWindow.DeconvolutionClass, which cannot load
     /// without WPF, so ImageDeconvolver.Deconvolve is called with the options ApplyDeconvolution builds
-    /// from the panel defaults (15 iterations, 9 px PSF, sigma 1.8).
+    /// from the panel defaults (15 iterations, 9 px PSF, sigma 1.8, brightness matched to the input).
     /// </summary>
     public class DeconvolutionTests
     {
@@ -64,67 +64,57 @@ namespace ImageProcessingPipeline.Tests
         {
             return new DeconvolutionOptions
             {
-                Method = method, Iterations = 15, PsfSize = 9, PsfSigma = 1.8, MatchInputBrightness = false,
+                Method = method, Iterations = 15, PsfSize = 9, PsfSigma = 1.8, MatchInputBrightness = true,
                 OutputGamma = 1.0, Denoising = DenoiseMethod.Simple, DenoiseStrength = 8.0, EnableClahe = false,
                 ClaheClipLimit = 2.5, ClaheTileGridSize = 8, MicroContrastAmount = 0.0, StepSize = 0.15, RegularizationLambda = 0.01
             };
         }
 
-        /// <summary>A bright 10 px wide bar on gray 40, blurred with the same Gaussian PSF.</summary>
-        private static Image<Gray, byte> BlurredBar()
+        /// <summary>A 10 px wide bar, (B,G,R) = (200,100,40) on (40,20,40), blurred with a 9x9 Gaussian.</summary>
+        private static Image<Bgr, byte> BlurredBar()
         {
-            using (var sharp = Img.Gray(48, 24, (x, y) => x >= 19 && x < 29 ? 200 : 40))
+            using (var sharp = Img.Bgr(64, 24, 40, 20, 40))
             {
+                sharp.ROI = new System.Drawing.Rectangle(27, 0, 10, 24);
+                sharp.SetValue(new Bgr(200, 100, 40));
+                sharp.ROI = System.Drawing.Rectangle.Empty;
                 return sharp.SmoothGaussian(9);
             }
         }
 
-        private static int MaxStep(Image<Gray, byte> img, int row)
+        private static int MaxStep<TColor>(Image<TColor, byte> img, int row) where TColor : struct, IColor
         {
             int m = 0;
             for (int x = 1; x < img.Width; x++) m = Math.Max(m, Math.Abs(img.Data[row, x, 0] - img.Data[row, x - 1, 0]));
             return m;
         }
 
+        /// <summary>Iterative Wiener runs on gray only, so it takes the bar's blue channel.</summary>
         [Theory]
         [InlineData(DeconvolutionMethod.IterativeWiener, false)]
         [InlineData(DeconvolutionMethod.RichardsonLucy, true)]
-        public void Deconvolve_SharpensABlurredEdge(DeconvolutionMethod method, bool colour)
+        public void Deconvolve_SharpensABlurredEdgeAndKeepsBrightness(DeconvolutionMethod method, bool colour)
         {
             using (var blurred = BlurredBar())
+            using (var gray = new Image<Gray, byte>(blurred.Width, blurred.Height))
             {
-                Image<Gray, byte> result;
+                CvInvoke.ExtractChannel(blurred, gray, 0);
                 if (colour)
                 {
-                    // Blue channel the bar, green half of it, red flat: each channel must stay in its place
-                    // (without brightness matching each is stretched onto 0..255 on its own).
-                    using (var c = blurred.Convert<Bgr, byte>())
+                    using (var r = ImageDeconvolver.Deconvolve(blurred, Options(method)))
                     {
-                        for (int y = 0; y < c.Height; y++)
-                            for (int x = 0; x < c.Width; x++)
-                            {
-                                c.Data[y, x, 1] = (byte)(c.Data[y, x, 0] / 2);
-                                c.Data[y, x, 2] = 40;
-                            }
-                        using (var r = ImageDeconvolver.Deconvolve(c, Options(method)))
-                        {
-                            Assert.True(r.Data[12, 24, 1] > r.Data[12, 5, 1] + 100, "green bar");
-                            Assert.Equal(r.Data[12, 5, 2], r.Data[12, 24, 2]);
-                            result = new Image<Gray, byte>(c.Width, c.Height);
-                            CvInvoke.ExtractChannel(r, result, 0);
-                        }
+                        Assert.InRange(Img.Mean(r, 2), 35, 45);
+                        Assert.InRange(Img.Mean(r), Img.Mean(blurred) - 3, Img.Mean(blurred) + 3);
+                        Assert.True(MaxStep(r, 12) > MaxStep(blurred, 12) + 5, "edge step " + MaxStep(r, 12) + " vs " + MaxStep(blurred, 12));
                     }
                 }
                 else
                 {
-                    result = ImageDeconvolver.Deconvolve(blurred, Options(method));
-                }
-                using (result)
-                {
-                    // Steeper than the blurred edge stretched onto the same 0..255.
-                    double stretchedStep = MaxStep(blurred, 12) * 255.0 / (blurred.Data[12, 24, 0] - blurred.Data[12, 0, 0]);
-                    Assert.True(MaxStep(result, 12) > stretchedStep + 5, "edge step " + MaxStep(result, 12) + " vs " + stretchedStep);
-                    Assert.True(result.Data[12, 24, 0] > result.Data[12, 5, 0] + 100, "bar stays bright");
+                    using (var r = ImageDeconvolver.Deconvolve(gray, Options(method)))
+                    {
+                        Assert.InRange(Img.Mean(r), Img.Mean(gray) - 3, Img.Mean(gray) + 3);
+                        Assert.True(MaxStep(r, 12) > MaxStep(gray, 12) + 5, "edge step " + MaxStep(r, 12) + " vs " + MaxStep(gray, 12));
+                    }
                 }
             }
         }
@@ -132,14 +122,13 @@ namespace ImageProcessingPipeline.Tests
         [Fact]
         public void Deconvolve_RejectsBadInput()
         {
-            using (var g = BlurredBar())
-            using (var c = g.Convert<Bgr, byte>())
+            using (var c = BlurredBar())
             {
                 Assert.Throws<ArgumentNullException>(() => ImageDeconvolver.Deconvolve((Image<Gray, byte>)null, Options(DeconvolutionMethod.RichardsonLucy)));
                 Assert.Throws<NotSupportedException>(() => ImageDeconvolver.Deconvolve(c, Options(DeconvolutionMethod.IterativeWiener)));
                 var even = Options(DeconvolutionMethod.RichardsonLucy);
                 even.PsfSize = 8;
-                Assert.Throws<ArgumentException>(() => ImageDeconvolver.Deconvolve(g, even));
+                Assert.Throws<ArgumentException>(() => ImageDeconvolver.Deconvolve(c, even));
             }
         }
     }

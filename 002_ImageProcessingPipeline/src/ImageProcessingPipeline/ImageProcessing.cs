@@ -866,7 +866,7 @@ namespace ImageProcessingPipeline
                 Iterations = p.Iterations,
                 PsfSize = p.PsfSize,
                 PsfSigma = p.Sigma,
-                MatchInputBrightness = p.MatchInputBrightness,
+                MatchInputBrightness = true,
                 OutputGamma = 1.0,
                 Denoising = DenoiseMethod.Simple,
                 DenoiseStrength = 8.0,
