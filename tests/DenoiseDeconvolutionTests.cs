@@ -89,6 +89,13 @@ namespace ImageProcessingPipeline.Tests
             return m;
         }
 
+        /// <summary>Mean (first channel) within 3 levels of the input's, edge on row 12 steeper than the blurred one.</summary>
+        private static void AssertSameLevelSteeperEdge<TColor>(Image<TColor, byte> input, Image<TColor, byte> r) where TColor : struct, IColor
+        {
+            Assert.InRange(Img.Mean(r), Img.Mean(input) - 3, Img.Mean(input) + 3);
+            Assert.True(MaxStep(r, 12) > MaxStep(input, 12) + 5, "edge step " + MaxStep(r, 12) + " vs " + MaxStep(input, 12));
+        }
+
         /// <summary>Iterative Wiener runs on gray only, so it takes the bar's blue channel.</summary>
         [Theory]
         [InlineData(DeconvolutionMethod.IterativeWiener, false)]
@@ -104,16 +111,14 @@ namespace ImageProcessingPipeline.Tests
                     using (var r = ImageDeconvolver.Deconvolve(blurred, Options(method)))
                     {
                         Assert.InRange(Img.Mean(r, 2), 35, 45);
-                        Assert.InRange(Img.Mean(r), Img.Mean(blurred) - 3, Img.Mean(blurred) + 3);
-                        Assert.True(MaxStep(r, 12) > MaxStep(blurred, 12) + 5, "edge step " + MaxStep(r, 12) + " vs " + MaxStep(blurred, 12));
+                        AssertSameLevelSteeperEdge(blurred, r);
                     }
                 }
                 else
                 {
                     using (var r = ImageDeconvolver.Deconvolve(gray, Options(method)))
                     {
-                        Assert.InRange(Img.Mean(r), Img.Mean(gray) - 3, Img.Mean(gray) + 3);
-                        Assert.True(MaxStep(r, 12) > MaxStep(gray, 12) + 5, "edge step " + MaxStep(r, 12) + " vs " + MaxStep(gray, 12));
+                        AssertSameLevelSteeperEdge(gray, r);
                     }
                 }
             }
