@@ -122,8 +122,8 @@ namespace ImageProcessingPipeline.Controls
         {
             // Temporarily unsubscribe to prevent recursion
             ClipLimitSlider.ValueChanged -= ClipLimitSlider_ValueChanged;
-            // Value is nullable; reading .Value throws if the UpDown has been cleared to empty.
-            ClipLimitSlider.Value = (double)ClipLimitUpDown.Value.Value;
+            // Value is nullable; an UpDown cleared to empty keeps the slider's value.
+            ClipLimitSlider.Value = ClipLimitUpDown.Value ?? ClipLimitSlider.Value;
             // UpDown edits commit straight away, since there is no drag to wait for; the preview
             // event is not raised on this path.
             ManipulationChanged_Invoke();
@@ -135,7 +135,7 @@ namespace ImageProcessingPipeline.Controls
         {
             // Temporarily unsubscribe to prevent recursion
             TileGridSizeSlider.ValueChanged -= TileGridSizeSlider_ValueChanged;
-            TileGridSizeSlider.Value = (double)TileGridSizeUpDown.Value.Value;
+            TileGridSizeSlider.Value = TileGridSizeUpDown.Value ?? TileGridSizeSlider.Value;
             ManipulationChanged_Invoke();
             // Re-subscribe
             TileGridSizeSlider.ValueChanged += TileGridSizeSlider_ValueChanged;

@@ -35,7 +35,7 @@ namespace ImageProcessingPipeline.Controls
             // The slider handler is detached while its value is copied, so the slider does not
             // echo the change back into the up-down box and raise AdjustmentChanged a second time.
             ContrastSlider.ValueChanged -= ContrastSlider_ValueChanged;
-            ContrastSlider.Value = (double)updnValue.Value;
+            ContrastSlider.Value = updnValue.Value ?? ContrastSlider.Value;
             ManipulationComplete?.Invoke(this, ControlID);
             ContrastSlider.ValueChanged += ContrastSlider_ValueChanged;
         }

@@ -77,7 +77,7 @@ namespace ImageProcessingPipeline.Controls
         private void UpdnStrength_ValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             // Commit on data box change
-            StrengthSlider.Value = (int)updnStrength.Value;
+            StrengthSlider.Value = (int)(updnStrength.Value ?? StrengthSlider.Value);
             // Setting the slider also raises StrengthSlider_ValueChanged, so a box edit sends
             // AdjustmentChanged before this commit.
             ManipulationComplete?.Invoke(this, ControlID);

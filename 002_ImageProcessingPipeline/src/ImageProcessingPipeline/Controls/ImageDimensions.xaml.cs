@@ -76,7 +76,7 @@ namespace ImageProcessingPipeline.Controls
         // Updown control value changed event handler
         private void UpdnResize_ValueChanged(DependencyObject d, System.Windows.DependencyPropertyChangedEventArgs e)
         {
-            Resize = (int)updnResize.Value;  // Sync Resize with the updown control value
+            Resize = (int)(updnResize.Value ?? Resize);  // Sync Resize with the updown control value; an emptied box keeps it
         }
 
         public event EventHandler<int> AdjustmentChanged;

@@ -85,8 +85,8 @@ namespace ImageProcessingPipeline.Controls
         private void BlackPointUpDown_ValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             BlackPointSlider.ValueChanged -= BlackPointSlider_ValueChanged;
-            // The cast assumes the up-down holds a value.
-            BlackPointSlider.Value = (double)BlackPointUpDown.Value;
+            // An up-down cleared to empty keeps the slider's value.
+            BlackPointSlider.Value = BlackPointUpDown.Value ?? BlackPointSlider.Value;
             ManipulationComplete?.Invoke(this, ControlID);
             BlackPointSlider.ValueChanged += BlackPointSlider_ValueChanged;
         }
@@ -94,7 +94,7 @@ namespace ImageProcessingPipeline.Controls
         private void MidtoneUpDown_ValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             MidtoneSlider.ValueChanged -= MidtoneSlider_ValueChanged;
-            MidtoneSlider.Value = (double)MidtoneUpDown.Value;
+            MidtoneSlider.Value = MidtoneUpDown.Value ?? MidtoneSlider.Value;
             ManipulationComplete?.Invoke(this, ControlID);
             MidtoneSlider.ValueChanged += MidtoneSlider_ValueChanged;
         }
@@ -103,7 +103,7 @@ namespace ImageProcessingPipeline.Controls
         {
            
             WhitePointSlider.ValueChanged -= WhitePointSlider_ValueChanged;
-            WhitePointSlider.Value = (double)WhitePointUpDown.Value;
+            WhitePointSlider.Value = WhitePointUpDown.Value ?? WhitePointSlider.Value;
             ManipulationComplete?.Invoke(this, ControlID);
             WhitePointSlider.ValueChanged += WhitePointSlider_ValueChanged;
         }
