@@ -59,7 +59,7 @@ namespace ImageProcessingPipeline.Controls
             if (inputImage == null) throw new ArgumentNullException("inputImage");
 
             // Always downconvert to Gray 8-bit for the frequency count
-            Image<Gray, byte> processingImage = inputImage.Convert<Gray, byte>();
+            using Image<Gray, byte> processingImage = inputImage.Convert<Gray, byte>();
 
             // Bin count comes from the up-down, which has a minimum of 1, so histSize is never
             // zero here.
@@ -67,7 +67,7 @@ namespace ImageProcessingPipeline.Controls
             // The upper bound of 256 is exclusive, so value 255 falls in the last bin.
             RangeF ranges = new RangeF(0, 256);
 
-            DenseHistogram hist = new DenseHistogram(histSize, ranges);
+            using DenseHistogram hist = new DenseHistogram(histSize, ranges);
 
             // Calculate input histogram
             hist.Calculate(new[] { processingImage }, false, null);
