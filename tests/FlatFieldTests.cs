@@ -51,6 +51,18 @@ namespace ImageProcessingPipeline.Tests
             }
         }
 
+        [Fact]
+        public void ApplyFlatFieldCorrection_DividesByTheFlatTimesItsMean()
+        {
+            using (var input = Shaded())
+            using (var flat = Flat())
+            using (var r = FlatFieldCorrection.ApplyFlatFieldCorrection(input, flat))
+            {
+                Assert.True(Img.ColumnMeanStd(r) < 0.3 * Img.ColumnMeanStd(input));
+                Assert.InRange(Img.Mean(r), 0.9 * Img.Mean(input), 1.1 * Img.Mean(input));
+            }
+        }
+
         [Theory]
         [InlineData(1.2, 1.0, 72, 50)]     // gain capped at 1.2 and floored at 1/1.2
         public void FlatCorrect_GrayByte_DividesByIlluminationTimesItsMean(double maxGain, double strength, byte left, byte right)

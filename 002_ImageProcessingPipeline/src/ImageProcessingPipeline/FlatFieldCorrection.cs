@@ -36,10 +36,10 @@ namespace ImageProcessingPipeline
         public static Image<Gray, byte> AverageImages(string[] imagePaths)
         {
             // Initialize the first image
-            Image<Gray, byte> firstImage = new Image<Gray, byte>(imagePaths[0]);
+            using Image<Gray, byte> firstImage = new Image<Gray, byte>(imagePaths[0]);
             // Float accumulator sized from the first image; every later image must match this
             // size or Accumulate throws.
-            Image<Gray, float> flatFieldAccumulator = new Image<Gray, float>(firstImage.Size);
+            using Image<Gray, float> flatFieldAccumulator = new Image<Gray, float>(firstImage.Size);
 
             // Accumulate images
             foreach (string image in imagePaths)
@@ -59,10 +59,8 @@ namespace ImageProcessingPipeline
 
             // Example: three pixels of 100, 110 and 120 accumulate to 330, scale to 110.0,
             // then round to byte 110.
-            var toReturn = flatFieldAccumulator.Convert<Gray, byte>().Clone();
-
-            flatFieldAccumulator.Dispose();
-            firstImage.Dispose();
+            using var average = flatFieldAccumulator.Convert<Gray, byte>();
+            var toReturn = average.Clone();
 
             GC.Collect();
 
@@ -80,13 +78,14 @@ namespace ImageProcessingPipeline
             using Image<TColor, float> flatF32 = flatField.Convert<TColor, float>();
 
             // Normalize by the flat-field correction image
-            Image<TColor, float> corrected = new Image<TColor, float>(img32.Size);
-            // Per-pixel division with scale 1.0; where the reference pixel is zero, OpenCV writes
-            // zero rather than failing. Example: input 120 over reference 200 gives 0.6.
-            CvInvoke.Divide(img32, flatF32, corrected, 1.0);
+            using Image<TColor, float> corrected = new Image<TColor, float>(img32.Size);
+            // Per-pixel division scaled by the reference's mean (over its channels); where the
+            // reference pixel is zero, OpenCV writes zero rather than failing. Example: input 120
+            // over reference 200 with a reference mean of 150 gives 90.
+            MCvScalar reference = CvInvoke.Mean(flatF32);
+            CvInvoke.Divide(img32, flatF32, corrected, (reference.V0 + reference.V1 + reference.V2 + reference.V3) / flatF32.NumberOfChannels);
 
-            // Converting back to byte rounds the ratios, so most corrected values land at 0 or 1
-            // and values above 255 saturate.
+            // Converting back to the input depth rounds, and values above 255 saturate.
             var correctedTypedImage = corrected.Convert<TColor, TDepth>();
 
             return correctedTypedImage;
