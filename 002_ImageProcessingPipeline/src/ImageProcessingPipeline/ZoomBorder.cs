@@ -246,6 +246,13 @@ namespace ImageProcessingPipeline
                     // Release the mouse capture
                     ReleaseMouseCapture();
                     IsCalibrating = false;
+                    // Ending calibration turns movement and zoom back on and removes only its own
+                    // line and markers from the canvas.
+                    AllowMovement = true;
+                    ZoomAllowed = true;
+                    CanvasContainer.Children.Remove(calibrationLine);
+                    CanvasContainer.Children.Remove(startPointCircle);
+                    CanvasContainer.Children.Remove(endPointCircle);
 
                     // Calculate the displayed distance
                     var bitmapSource = image.Source as System.Windows.Media.Imaging.BitmapSource;
@@ -281,12 +288,6 @@ namespace ImageProcessingPipeline
                     MessageBox.Show($"Distance: {actualDistance:F2} pixels");
 
                 }
-                // This runs on every right release while a canvas is set, even outside
-                // calibration. Clearing the canvas removes all of its children, including the crop
-                // rectangle.
-                AllowMovement = true;
-                ZoomAllowed = true;
-                CanvasContainer.Children.Clear(); // Remove the visual elements
             }
             if (isCropping && cropRectangle != null)
             {
@@ -299,6 +300,8 @@ namespace ImageProcessingPipeline
                 isCropping = false;
                 AllowMovement = true;
                 ZoomAllowed = true;
+                // Remove the visual rectangle
+                CanvasContainer.Children.Remove(cropRectangle);
                 var bitmapSource = image.Source as System.Windows.Media.Imaging.BitmapSource;
                 if (bitmapSource == null)
                 {
@@ -334,8 +337,6 @@ namespace ImageProcessingPipeline
                 // Display the cropping area (for debugging purposes)
                 MessageBox.Show($"Crop area: X={x:F2}, Y={y:F2}, Width={width:F2}, Height={height:F2}");
 
-                // Remove the visual rectangle after cropping (optional)
-                CanvasContainer.Children.Remove(cropRectangle);
                 // Setting this to null stops later mouse moves and releases from acting on a
                 // removed rectangle. A new BeginCropping call is needed for another crop.
                 cropRectangle = null;
