@@ -69,9 +69,9 @@ namespace ImageProcessingPipeline
 
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
-            // The right-button base handler is called here, so a left press also runs the crop
-            // start below while crop mode is on.
-            base.OnMouseRightButtonDown(e);
+            // A left press also runs the crop start below while crop mode is on; its capture is
+            // released on the left release.
+            base.OnMouseLeftButtonDown(e);
 
             if (isCropping && CanvasContainer != null)
             {
@@ -83,6 +83,14 @@ namespace ImageProcessingPipeline
                 cropRectangle.Height = 0;
                 CaptureMouse();
             }
+        }
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            // A right-button crop drag still in progress keeps its capture until the right release.
+            if (isCropping && e.RightButton == MouseButtonState.Released)
+                ReleaseMouseCapture();
         }
         public double Zoom
         {
