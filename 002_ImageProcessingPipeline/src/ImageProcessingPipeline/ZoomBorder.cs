@@ -456,6 +456,7 @@ namespace ImageProcessingPipeline
                 var st = GetScaleTransform(child);
                 st.ScaleX = 1.0;
                 st.ScaleY = 1.0;
+                internalZoom = 1.0;
 
                 // reset pan
                 var tt = GetTranslateTransform(child);
@@ -483,7 +484,7 @@ namespace ImageProcessingPipeline
                 }
 
                 // internalZoom holds the target scale, so it must stay in step with the transform.
-                // SetZoom does this, but Reset does not.
+                // SetZoom and Reset do this.
                 internalZoom += delta;
                 Point relative = e.GetPosition(child);
 
