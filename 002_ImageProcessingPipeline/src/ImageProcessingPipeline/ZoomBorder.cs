@@ -172,6 +172,9 @@ namespace ImageProcessingPipeline
                 calibrationLine.X2 = currentPoint.X;
                 calibrationLine.Y2 = currentPoint.Y;
                 calibrationLine.Visibility = Visibility.Visible;
+                Canvas.SetLeft(endPointCircle, currentPoint.X - 5);
+                Canvas.SetTop(endPointCircle, currentPoint.Y - 5);
+                endPointCircle.Visibility = Visibility.Visible;
             }
             if (isCropping && e.RightButton == MouseButtonState.Pressed && cropRectangle != null)
             {
