@@ -378,8 +378,8 @@ namespace ImageProcessingPipeline
             get { return base.Child; }
             set
             {
-                // Transforms and handlers are attached only when a different, non-null child is
-                // set. Setting the same child again does not subscribe the handlers a second time.
+                // Transforms are attached only when a different, non-null child is set. The
+                // border's handlers stay subscribed once (see Initialize).
                 if (value != null && value != Child)
                     Initialize(value);
                 base.Child = value;
@@ -402,6 +402,13 @@ namespace ImageProcessingPipeline
                 child.RenderTransform = group;
                 child.RenderTransformOrigin = new Point(0.0, 0.0);
                 child.RenderTransform.Changed += new EventHandler(RenderTransform_Changed);
+                // The border's own handlers are taken off first, so a later child does not
+                // subscribe them a second time.
+                this.MouseWheel -= child_MouseWheel;
+                this.MouseLeftButtonDown -= child_MouseLeftButtonDown;
+                this.MouseLeftButtonUp -= child_MouseLeftButtonUp;
+                this.MouseMove -= child_MouseMove;
+                this.PreviewMouseRightButtonDown -= child_PreviewMouseRightButtonDown;
                 this.MouseWheel += child_MouseWheel;
                 this.MouseLeftButtonDown += child_MouseLeftButtonDown;
                 this.MouseLeftButtonUp += child_MouseLeftButtonUp;
