@@ -69,9 +69,9 @@ namespace ImageProcessingPipeline
 
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
-            // The right-button base handler is called here, so a left press also runs the crop
-            // start below while crop mode is on.
-            base.OnMouseRightButtonDown(e);
+            // A left press also runs the crop start below while crop mode is on; its capture is
+            // released on the left release.
+            base.OnMouseLeftButtonDown(e);
 
             if (isCropping && CanvasContainer != null)
             {
@@ -83,6 +83,14 @@ namespace ImageProcessingPipeline
                 cropRectangle.Height = 0;
                 CaptureMouse();
             }
+        }
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            // A right-button crop drag still in progress keeps its capture until the right release.
+            if (isCropping && e.RightButton == MouseButtonState.Released)
+                ReleaseMouseCapture();
         }
         public double Zoom
         {
@@ -164,6 +172,9 @@ namespace ImageProcessingPipeline
                 calibrationLine.X2 = currentPoint.X;
                 calibrationLine.Y2 = currentPoint.Y;
                 calibrationLine.Visibility = Visibility.Visible;
+                Canvas.SetLeft(endPointCircle, currentPoint.X - 5);
+                Canvas.SetTop(endPointCircle, currentPoint.Y - 5);
+                endPointCircle.Visibility = Visibility.Visible;
             }
             if (isCropping && e.RightButton == MouseButtonState.Pressed && cropRectangle != null)
             {
@@ -246,6 +257,13 @@ namespace ImageProcessingPipeline
                     // Release the mouse capture
                     ReleaseMouseCapture();
                     IsCalibrating = false;
+                    // Ending calibration turns movement and zoom back on and removes only its own
+                    // line and markers from the canvas.
+                    AllowMovement = true;
+                    ZoomAllowed = true;
+                    CanvasContainer.Children.Remove(calibrationLine);
+                    CanvasContainer.Children.Remove(startPointCircle);
+                    CanvasContainer.Children.Remove(endPointCircle);
 
                     // Calculate the displayed distance
                     var bitmapSource = image.Source as System.Windows.Media.Imaging.BitmapSource;
@@ -281,12 +299,6 @@ namespace ImageProcessingPipeline
                     MessageBox.Show($"Distance: {actualDistance:F2} pixels");
 
                 }
-                // This runs on every right release while a canvas is set, even outside
-                // calibration. Clearing the canvas removes all of its children, including the crop
-                // rectangle.
-                AllowMovement = true;
-                ZoomAllowed = true;
-                CanvasContainer.Children.Clear(); // Remove the visual elements
             }
             if (isCropping && cropRectangle != null)
             {
@@ -299,6 +311,8 @@ namespace ImageProcessingPipeline
                 isCropping = false;
                 AllowMovement = true;
                 ZoomAllowed = true;
+                // Remove the visual rectangle
+                CanvasContainer.Children.Remove(cropRectangle);
                 var bitmapSource = image.Source as System.Windows.Media.Imaging.BitmapSource;
                 if (bitmapSource == null)
                 {
@@ -334,8 +348,6 @@ namespace ImageProcessingPipeline
                 // Display the cropping area (for debugging purposes)
                 MessageBox.Show($"Crop area: X={x:F2}, Y={y:F2}, Width={width:F2}, Height={height:F2}");
 
-                // Remove the visual rectangle after cropping (optional)
-                CanvasContainer.Children.Remove(cropRectangle);
                 // Setting this to null stops later mouse moves and releases from acting on a
                 // removed rectangle. A new BeginCropping call is needed for another crop.
                 cropRectangle = null;
@@ -366,8 +378,8 @@ namespace ImageProcessingPipeline
             get { return base.Child; }
             set
             {
-                // Transforms and handlers are attached only when a different, non-null child is
-                // set. Setting the same child again does not subscribe the handlers a second time.
+                // Transforms are attached only when a different, non-null child is set. The
+                // border's handlers stay subscribed once (see Initialize).
                 if (value != null && value != Child)
                     Initialize(value);
                 base.Child = value;
@@ -390,6 +402,13 @@ namespace ImageProcessingPipeline
                 child.RenderTransform = group;
                 child.RenderTransformOrigin = new Point(0.0, 0.0);
                 child.RenderTransform.Changed += new EventHandler(RenderTransform_Changed);
+                // The border's own handlers are taken off first, so a later child does not
+                // subscribe them a second time.
+                this.MouseWheel -= child_MouseWheel;
+                this.MouseLeftButtonDown -= child_MouseLeftButtonDown;
+                this.MouseLeftButtonUp -= child_MouseLeftButtonUp;
+                this.MouseMove -= child_MouseMove;
+                this.PreviewMouseRightButtonDown -= child_PreviewMouseRightButtonDown;
                 this.MouseWheel += child_MouseWheel;
                 this.MouseLeftButtonDown += child_MouseLeftButtonDown;
                 this.MouseLeftButtonUp += child_MouseLeftButtonUp;
@@ -447,6 +466,7 @@ namespace ImageProcessingPipeline
                 var st = GetScaleTransform(child);
                 st.ScaleX = 1.0;
                 st.ScaleY = 1.0;
+                internalZoom = 1.0;
 
                 // reset pan
                 var tt = GetTranslateTransform(child);
@@ -474,7 +494,7 @@ namespace ImageProcessingPipeline
                 }
 
                 // internalZoom holds the target scale, so it must stay in step with the transform.
-                // SetZoom does this, but Reset does not.
+                // SetZoom and Reset do this.
                 internalZoom += delta;
                 Point relative = e.GetPosition(child);
 
