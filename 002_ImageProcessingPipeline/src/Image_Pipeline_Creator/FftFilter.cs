@@ -135,7 +135,8 @@ namespace Image_Pipeline_Creator
             using (Mat maskMat = CreatePresetMask(new System.Drawing.Size(input.Width, input.Height), preset))
             {
                 // Apply FFT mask
-                return ApplyMask(input.Clone(), maskMat);
+                using (Image<Gray, byte> inputCopy = input.Clone())
+                    return ApplyMask(inputCopy, maskMat);
             }
         }
 
@@ -244,6 +245,8 @@ namespace Image_Pipeline_Creator
                                     real.Dispose();
                                     imag.Dispose();
                                     bg.Dispose();
+                                    complexPlanes[0].Dispose();
+                                    complexPlanes[1].Dispose();
 
                                     // Returns a copy because the caller owns input, which in
                                     // ApplyPreset is itself a clone.
@@ -257,6 +260,8 @@ namespace Image_Pipeline_Creator
                                 realMasked.Dispose();
                                 imagMasked.Dispose();
                                 bg.Dispose();
+                                complexPlanes[0].Dispose();
+                                complexPlanes[1].Dispose();
                                 return filteredU8;
                             }
 
