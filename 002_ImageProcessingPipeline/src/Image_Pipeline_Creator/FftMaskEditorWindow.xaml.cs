@@ -1254,8 +1254,14 @@ namespace Image_Pipeline_Creator
                         }
                     });
                 }
-                catch
+                catch (Exception ex)
                 {
+                    // The item can never get its image, so it leaves the queue and the error is shown.
+                    Dispatcher.Invoke(() =>
+                    {
+                        _queue.Remove(item);
+                        AnalysisText.Text = "Convert failed: " + ex.Message;
+                    });
                 }
                 finally
                 {
