@@ -57,7 +57,9 @@ public class StructuredIlluminator
     {
         // The three phases are averaged, which cancels the stripe pattern and gives a
         // widefield-like image without sectioning.
-        using (var img = ((phase1 + phase2 + phase3).Mul(0.33333333f)) as Image<Gray, float>)
+        using (var sum12 = phase1 + phase2)
+        using (var sum = sum12 + phase3)
+        using (var img = (sum.Mul(0.33333333f)) as Image<Gray, float>)
         {
             var o = new Image<Gray, byte>(img.Size);
             for (int y = 0; y < img.Height; y++)
