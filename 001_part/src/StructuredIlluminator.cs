@@ -315,9 +315,12 @@ public class StructuredIlluminator
             // (p3 - p2)/sqrt(3) are the two quadrature components; sqrt(bs² + qs²) below removes
             // the uniform (out-of-focus) part and keeps the modulation amplitude. Example: p1=10,
             // p2=p3=4 gives bs=4, qs=0, result 4.
-            using (var med = ((p2 + p3).Mul(0.5)) as Image<Gray, float>)
-            using (var bs = ((p1 - med).Mul(2f / 3f)) as Image<Gray, float>)
-            using (var qs = ((p3 - p2).Mul((float)(1.0 / Math.Sqrt(3.0)))) as Image<Gray, float>)
+            using (var sum23 = p2 + p3)
+            using (var med = (sum23.Mul(0.5)) as Image<Gray, float>)
+            using (var diff1 = p1 - med)
+            using (var bs = (diff1.Mul(2f / 3f)) as Image<Gray, float>)
+            using (var diff32 = p3 - p2)
+            using (var qs = (diff32.Mul((float)(1.0 / Math.Sqrt(3.0)))) as Image<Gray, float>)
             {
                 Image<Gray, float> dBs = null, dQs = null;
                 try
@@ -494,7 +497,10 @@ public class StructuredIlluminator
                                     // Blends the source where confidence is high with a doubly
                                     // smoothed background where it is low; smoothStrength scales
                                     // only the smooth part, so values below 1 darken flat regions.
-                                    return (src.Mul(conf) as Image<Gray, float>) + (microSmooth.Mul(invConf) as Image<Gray, float>).Mul(smoothStrength);
+                                    using (var srcConf = src.Mul(conf) as Image<Gray, float>)
+                                    using (var microInv = microSmooth.Mul(invConf) as Image<Gray, float>)
+                                    using (var microScaled = microInv.Mul(smoothStrength))
+                                        return srcConf + microScaled;
                                 }
                             }
                         }
