@@ -113,9 +113,13 @@ public class StructuredIlluminator
             // Scaled parameters come from the resized width, so sigmas follow the working
             // resolution rather than the capture resolution.
             SimProcessingParameters procP = PrepareScaledParameters(p, i1);
-            // When input NLM is enabled, i1..i3 are replaced by new denoised images. In the
-            // no-resize case those replacements are not disposed by the finally block below.
+            // When input NLM is enabled, i1..i3 are replaced by new denoised images, which the
+            // finally block below disposes; resized images they replace are disposed here.
+            Image<Gray, float> r1 = i1, r2 = i2, r3 = i3;
             ApplyOptionalInputNlm(ref i1, ref i2, ref i3, procP);
+            if (!ReferenceEquals(r1, i1) && !ReferenceEquals(r1, img1)) r1.Dispose();
+            if (!ReferenceEquals(r2, i2) && !ReferenceEquals(r2, img2)) r2.Dispose();
+            if (!ReferenceEquals(r3, i3) && !ReferenceEquals(r3, img3)) r3.Dispose();
 
             using (var demodRaw = Demodulate3Phase_New(i1, i2, i3, procP))
             {
@@ -153,15 +157,12 @@ public class StructuredIlluminator
         }
         finally
         {
-            // Only images made by ResizeFloat are disposed; the caller's img1..img3 stay
-            // untouched. ResizeFloat returns its source when sizes already match, hence the
+            // Only images made by ResizeFloat or input NLM are disposed; the caller's img1..img3
+            // stay untouched. ResizeFloat returns its source when sizes already match, hence the
             // reference checks.
-            if (needResize)
-            {
-                if (!ReferenceEquals(i1, img1)) i1?.Dispose();
-                if (!ReferenceEquals(i2, img2)) i2?.Dispose();
-                if (!ReferenceEquals(i3, img3)) i3?.Dispose();
-            }
+            if (!ReferenceEquals(i1, img1)) i1?.Dispose();
+            if (!ReferenceEquals(i2, img2)) i2?.Dispose();
+            if (!ReferenceEquals(i3, img3)) i3?.Dispose();
         }
     }
 
