@@ -191,9 +191,12 @@ public class StructuredIlluminator
         // 先根据分辨率计算 auto 参数，再进入统一解调流程。
         SimProcessingParameters procP = PrepareScaledParameters(p, img1);
 
-        // This reassigns the local parameters only; denoised copies made here are not disposed by
-        // this method.
+        // This reassigns the local parameters only; the denoised copies made here (never the
+        // caller's images) are disposed on exit.
         ApplyOptionalInputNlm(ref img1, ref img2, ref img3, procP);
+        using var nlm1 = procP.EnableInputFastNlMeans ? img1 : null;
+        using var nlm2 = procP.EnableInputFastNlMeans ? img2 : null;
+        using var nlm3 = procP.EnableInputFastNlMeans ? img3 : null;
 
         using (var demodRaw = Demodulate3Phase_New(img1, img2, img3, procP))
         {
