@@ -57,7 +57,9 @@ public class StructuredIlluminator
     {
         // The three phases are averaged, which cancels the stripe pattern and gives a
         // widefield-like image without sectioning.
-        using (var img = ((phase1 + phase2 + phase3).Mul(0.33333333f)) as Image<Gray, float>)
+        using (var sum12 = phase1 + phase2)
+        using (var sum = sum12 + phase3)
+        using (var img = (sum.Mul(0.33333333f)) as Image<Gray, float>)
         {
             var o = new Image<Gray, byte>(img.Size);
             for (int y = 0; y < img.Height; y++)
@@ -111,9 +113,13 @@ public class StructuredIlluminator
             // Scaled parameters come from the resized width, so sigmas follow the working
             // resolution rather than the capture resolution.
             SimProcessingParameters procP = PrepareScaledParameters(p, i1);
-            // When input NLM is enabled, i1..i3 are replaced by new denoised images. In the
-            // no-resize case those replacements are not disposed by the finally block below.
+            // When input NLM is enabled, i1..i3 are replaced by new denoised images, which the
+            // finally block below disposes; resized images they replace are disposed here.
+            Image<Gray, float> r1 = i1, r2 = i2, r3 = i3;
             ApplyOptionalInputNlm(ref i1, ref i2, ref i3, procP);
+            if (!ReferenceEquals(r1, i1) && !ReferenceEquals(r1, img1)) r1.Dispose();
+            if (!ReferenceEquals(r2, i2) && !ReferenceEquals(r2, img2)) r2.Dispose();
+            if (!ReferenceEquals(r3, i3) && !ReferenceEquals(r3, img3)) r3.Dispose();
 
             using (var demodRaw = Demodulate3Phase_New(i1, i2, i3, procP))
             {
@@ -151,15 +157,12 @@ public class StructuredIlluminator
         }
         finally
         {
-            // Only images made by ResizeFloat are disposed; the caller's img1..img3 stay
-            // untouched. ResizeFloat returns its source when sizes already match, hence the
+            // Only images made by ResizeFloat or input NLM are disposed; the caller's img1..img3
+            // stay untouched. ResizeFloat returns its source when sizes already match, hence the
             // reference checks.
-            if (needResize)
-            {
-                if (!ReferenceEquals(i1, img1)) i1?.Dispose();
-                if (!ReferenceEquals(i2, img2)) i2?.Dispose();
-                if (!ReferenceEquals(i3, img3)) i3?.Dispose();
-            }
+            if (!ReferenceEquals(i1, img1)) i1?.Dispose();
+            if (!ReferenceEquals(i2, img2)) i2?.Dispose();
+            if (!ReferenceEquals(i3, img3)) i3?.Dispose();
         }
     }
 
@@ -188,9 +191,12 @@ public class StructuredIlluminator
         // 先根据分辨率计算 auto 参数，再进入统一解调流程。
         SimProcessingParameters procP = PrepareScaledParameters(p, img1);
 
-        // This reassigns the local parameters only; denoised copies made here are not disposed by
-        // this method.
+        // This reassigns the local parameters only; the denoised copies made here (never the
+        // caller's images) are disposed on exit.
         ApplyOptionalInputNlm(ref img1, ref img2, ref img3, procP);
+        using var nlm1 = procP.EnableInputFastNlMeans ? img1 : null;
+        using var nlm2 = procP.EnableInputFastNlMeans ? img2 : null;
+        using var nlm3 = procP.EnableInputFastNlMeans ? img3 : null;
 
         using (var demodRaw = Demodulate3Phase_New(img1, img2, img3, procP))
         {
@@ -313,9 +319,12 @@ public class StructuredIlluminator
             // (p3 - p2)/sqrt(3) are the two quadrature components; sqrt(bs² + qs²) below removes
             // the uniform (out-of-focus) part and keeps the modulation amplitude. Example: p1=10,
             // p2=p3=4 gives bs=4, qs=0, result 4.
-            using (var med = ((p2 + p3).Mul(0.5)) as Image<Gray, float>)
-            using (var bs = ((p1 - med).Mul(2f / 3f)) as Image<Gray, float>)
-            using (var qs = ((p3 - p2).Mul((float)(1.0 / Math.Sqrt(3.0)))) as Image<Gray, float>)
+            using (var sum23 = p2 + p3)
+            using (var med = (sum23.Mul(0.5)) as Image<Gray, float>)
+            using (var diff1 = p1 - med)
+            using (var bs = (diff1.Mul(2f / 3f)) as Image<Gray, float>)
+            using (var diff32 = p3 - p2)
+            using (var qs = (diff32.Mul((float)(1.0 / Math.Sqrt(3.0)))) as Image<Gray, float>)
             {
                 Image<Gray, float> dBs = null, dQs = null;
                 try
@@ -492,7 +501,10 @@ public class StructuredIlluminator
                                     // Blends the source where confidence is high with a doubly
                                     // smoothed background where it is low; smoothStrength scales
                                     // only the smooth part, so values below 1 darken flat regions.
-                                    return (src.Mul(conf) as Image<Gray, float>) + (microSmooth.Mul(invConf) as Image<Gray, float>).Mul(smoothStrength);
+                                    using (var srcConf = src.Mul(conf) as Image<Gray, float>)
+                                    using (var microInv = microSmooth.Mul(invConf) as Image<Gray, float>)
+                                    using (var microScaled = microInv.Mul(smoothStrength))
+                                        return srcConf + microScaled;
                                 }
                             }
                         }
