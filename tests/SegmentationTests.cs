@@ -120,19 +120,21 @@ namespace ImageProcessingPipeline.Tests
         }
 
         [Theory]
-        [InlineData(false, 0)]
-        [InlineData(true, 255)]
-        public void FillHoles_FillsEnclosedBackgroundOnly(bool fill, byte hole)
+        [InlineData(false, 0, false)]
+        [InlineData(true, 255, false)]
+        [InlineData(true, 255, true)]    // an object on the top-left corner pixel
+        public void FillHoles_FillsEnclosedBackgroundOnly(bool fill, byte hole, bool cornerObject)
         {
             var p = Panel();
             p.FillHoles = fill;
             using (var img = Square())
             {
                 Paint(img, 14, 14, 4, 4, 50);
+                if (cornerObject) Paint(img, 0, 0, 4, 4, 200);
                 using (var r = ImageProcessing.ApplySegmentation(img, p))
                 {
                     Assert.Equal(hole, r.Data[15, 15, 0]);
-                    Assert.Equal(0, r.Data[2, 2, 0]);
+                    Assert.Equal(0, r.Data[2, 28, 0]);
                     Assert.Equal(0, r.Data[31, 31, 0]);
                 }
             }

@@ -268,12 +268,12 @@ namespace ImageProcessingPipeline
             if (outputMax <= outputMin) return input.Clone();
 
             // Convert to float once
-            Image<Bgr, float> f = input.Convert<Bgr, float>();
+            using Image<Bgr, float> f = input.Convert<Bgr, float>();
 
             // Find Gray BT.601 min/max across the image
             // Gray of original: (0.114B + 0.587G + 0.299R)
             // Compute it once into a Gray<float> image.
-            Image<Gray, float> gray = new Image<Gray, float>(input.Width, input.Height);
+            using Image<Gray, float> gray = new Image<Gray, float>(input.Width, input.Height);
 
             CvInvoke.CvtColor(f, gray, ColorConversion.Bgr2Gray, 0, AlgorithmHint.Default);
 
@@ -309,11 +309,14 @@ namespace ImageProcessingPipeline
 
             float* fp = (float*)f.Mat.DataPointer; // interleaved Bgr float
             byte* op = (byte*)outImg.Mat.DataPointer;
+            int oStep = outImg.Mat.Step;
 
             for (int i = 0; i < n; i++)
             {
                 // Index into interleaved Bgr floats: 3 per pixel
                 int bi = i * 3;
+                // Byte rows can be padded beyond width*3, so the output index uses its Step.
+                int oi = (i / input.Width) * oStep + (i % input.Width) * 3;
 
                 float b = fp[bi + 0];
                 float g = fp[bi + 1];
@@ -322,9 +325,9 @@ namespace ImageProcessingPipeline
                 // Preserve true black
                 if (b == 0f && g == 0f && r == 0f)
                 {
-                    op[bi + 0] = 0;
-                    op[bi + 1] = 0;
-                    op[bi + 2] = 0;
+                    op[oi + 0] = 0;
+                    op[oi + 1] = 0;
+                    op[oi + 2] = 0;
                     continue;
                 }
 
@@ -337,9 +340,9 @@ namespace ImageProcessingPipeline
                 g = ClampFloat(g, 0f, 255f);
                 r = ClampFloat(r, 0f, 255f);
 
-                op[bi + 0] = (byte)b;
-                op[bi + 1] = (byte)g;
-                op[bi + 2] = (byte)r;
+                op[oi + 0] = (byte)b;
+                op[oi + 1] = (byte)g;
+                op[oi + 2] = (byte)r;
             }
 
 
@@ -1824,22 +1827,32 @@ namespace ImageProcessingPipeline
             // Make sure mask is binary 0/255
             CvInvoke.Threshold(mask, mask, 0, 255, Emgu.CV.CvEnum.ThresholdType.Binary);
 
-            // Flood the outside background from the corner; what stays white are the holes
+            // Flood the outside background from each border pixel that is still background (the
+            // corner may be foreground); what stays white are the holes
             using (Image<Gray, byte> inv = mask.Not())
             using (Image<Gray, byte> ff = inv.Clone())
             {
                 Rectangle rect;
-                CvInvoke.FloodFill(
-                    ff,
-                    null,
-                    new Point(0, 0),
-                    new MCvScalar(0),
-                    out rect,
-                    new MCvScalar(0),
-                    new MCvScalar(0),
-                    Emgu.CV.CvEnum.Connectivity.EightConnected,
-                    Emgu.CV.CvEnum.FloodFillType.FixedRange
-                );
+                for (int y = 0; y < ff.Height; y++)
+                {
+                    for (int x = 0; x < ff.Width; x++)
+                    {
+                        if ((y == 0 || x == 0 || y == ff.Height - 1 || x == ff.Width - 1) && ff.Data[y, x, 0] != 0)
+                        {
+                            CvInvoke.FloodFill(
+                                ff,
+                                null,
+                                new Point(x, y),
+                                new MCvScalar(0),
+                                out rect,
+                                new MCvScalar(0),
+                                new MCvScalar(0),
+                                Emgu.CV.CvEnum.Connectivity.EightConnected,
+                                Emgu.CV.CvEnum.FloodFillType.FixedRange
+                            );
+                        }
+                    }
+                }
 
                 // Add holes back into original mask
                 CvInvoke.BitwiseOr(mask, ff, mask);
