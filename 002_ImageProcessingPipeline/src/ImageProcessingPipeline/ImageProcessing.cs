@@ -1285,7 +1285,8 @@ namespace ImageProcessingPipeline
             if (Enum.TryParse(colorMap, out selectedMap))
             {
                 // Apply color map to the pseudo-color (Bgr<byte>) image
-                Emgu.CV.CvInvoke.ApplyColorMap(inputImage.Convert<Gray, byte>(), inputImage, selectedMap);
+                using (Image<Gray, byte> gray = inputImage.Convert<Gray, byte>())
+                    Emgu.CV.CvInvoke.ApplyColorMap(gray, inputImage, selectedMap);
             }
 
             return inputImage;
@@ -1305,11 +1306,10 @@ namespace ImageProcessingPipeline
             {
                 // Both images are reduced to 8-bit gray before correction, so the color returned
                 // is gray expanded to TColor.
-                FlatImage = FlatCorrect_GrayByte(
-                                        FlatImage.Convert<Gray, byte>(),
-                                        FieldCorrectedImage.Convert<Gray, byte>(),
-                                        strength
-                                        ).Convert<TColor, TDepth>();
+                using (Image<Gray, byte> flatGray = FlatImage.Convert<Gray, byte>())
+                using (Image<Gray, byte> fieldGray = FieldCorrectedImage.Convert<Gray, byte>())
+                using (Image<Gray, byte> corrected = FlatCorrect_GrayByte(flatGray, fieldGray, strength))
+                    FlatImage = corrected.Convert<TColor, TDepth>();
             }
             return FlatImage;
         }
@@ -1810,7 +1810,7 @@ namespace ImageProcessingPipeline
                 throw new ArgumentNullException(nameof(inputImage), "Input image cannot be null.");
 
             // Convert input image to grayscale
-            Image<Gray, byte> processed_image = inputImage.Convert<Gray, byte>();
+            using Image<Gray, byte> processed_image = inputImage.Convert<Gray, byte>();
             // CLAHE runs in place on the gray copy. tileGridSize sets the tile count per side, for
             // example 8 gives 8x8 tiles.
             Emgu.CV.CvInvoke.CLAHE(processed_image, clipLimit, new Size(tileGridSize, tileGridSize), processed_image);
@@ -2151,7 +2151,7 @@ namespace ImageProcessingPipeline
         public static Image<TColor, TDepth> AdjustLevels<TColor, TDepth>(Image<TColor, TDepth> inputImage, int BlackPoint, int WhitePoint, double Midtone) where TColor : struct, IColor where TDepth : struct
         {
             // Convert the generic input image into Bgr (3 channel color) to handle dimensions safely
-            Emgu.CV.Image<Bgr, byte> workingImage = inputImage.Convert<Bgr, byte>();
+            using Emgu.CV.Image<Bgr, byte> workingImage = inputImage.Convert<Bgr, byte>();
 
             // Constrain levels to safe bounds
             double blackPointClamped = Math.Max(0, Math.Min(BlackPoint, 255));
@@ -2173,7 +2173,7 @@ namespace ImageProcessingPipeline
             }
 
             // Split image into 3 channels (B, G, R)
-            Emgu.CV.Util.VectorOfMat channels = new Emgu.CV.Util.VectorOfMat();
+            using Emgu.CV.Util.VectorOfMat channels = new Emgu.CV.Util.VectorOfMat();
             Emgu.CV.CvInvoke.Split(workingImage, channels);
 
             // Apply the LUT to each color channel
@@ -2181,7 +2181,7 @@ namespace ImageProcessingPipeline
             {
                 Mat channel = channels[i];
                 // A 1x256 single-channel table is what LUT needs for an 8-bit source.
-                Mat lutMat = new Mat(1, 256, DepthType.Cv8U, 1);
+                using Mat lutMat = new Mat(1, 256, DepthType.Cv8U, 1);
                 lutMat.SetTo(lut);
 
                 // Apply lookup transform into the channel in-place
