@@ -396,6 +396,7 @@ namespace ImageProcessingPipeline
                 // keeps the scale anchored at (0,0).
                 System.Windows.Media.TransformGroup group = new System.Windows.Media.TransformGroup();
                 System.Windows.Media.ScaleTransform st = new System.Windows.Media.ScaleTransform();
+                internalZoom = 1.0;
                 group.Children.Add(st);
                 System.Windows.Media.TranslateTransform tt = new System.Windows.Media.TranslateTransform();
                 group.Children.Add(tt);
