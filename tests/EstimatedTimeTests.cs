@@ -11,10 +11,8 @@ namespace ImageProcessingPipeline.Tests
     {
         [Theory]
         [InlineData(0)]
-        [InlineData(1)]
         public void NoMeasuredTask_EstimatesZero(int recorded)
         {
-            // The first completion only starts the clock and counts as a zero-length task.
             var et = new EstimatedTime();
             for (int i = 0; i < recorded; i++)
             {
@@ -29,10 +27,11 @@ namespace ImageProcessingPipeline.Tests
         [Fact]
         public void SeveralTasks_EstimateIsMeanDurationTimesRemaining()
         {
-            var et = new EstimatedTime();
             var outer = Stopwatch.StartNew();
-            et.RecordTaskCompletion();
+            var et = new EstimatedTime();
             var inner = Stopwatch.StartNew();
+            Thread.Sleep(60);
+            et.RecordTaskCompletion();
             Thread.Sleep(60);
             et.RecordTaskCompletion();
             Thread.Sleep(60);
@@ -40,7 +39,7 @@ namespace ImageProcessingPipeline.Tests
             inner.Stop();
             outer.Stop();
 
-            // Three entries (0, t1, t2) whose sum is the time from the first to the last completion.
+            // Three entries (t0, t1, t2) whose sum is the time from the estimator's creation to the last completion.
             double perTask = et.EstimateTimeRemaining(1).TotalMilliseconds;
             Assert.InRange(perTask, inner.Elapsed.TotalMilliseconds / 3 - 1, outer.Elapsed.TotalMilliseconds / 3 + 1);
             Assert.Equal(perTask * 10, et.EstimateTimeRemaining(10).TotalMilliseconds, 0);

@@ -30,12 +30,10 @@ public class EstimatedTime
     // Record the time when a task is completed
     public void RecordTaskCompletion()
     {
-        // The first completion only sets the clock and stores a zero entry, so the average
-        // includes one zero-length task.
+        // The first task ran from the estimator's creation to its completion.
         if (taskTimes.Count == 0)
         {
-            startTime = DateTime.Now; // Mark start time for the first task
-            taskTimes.Add(TimeSpan.Zero); // Account for task 0
+            taskTimes.Add(DateTime.Now - startTime); // Account for task 0
             return;
         }
         // Each task is assumed to start where the previous recorded ones ended, so durations are
