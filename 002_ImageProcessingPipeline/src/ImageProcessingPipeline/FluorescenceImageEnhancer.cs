@@ -12,22 +12,22 @@ namespace ImageProcessingPipeline
         public static Image<Gray, byte> RemoveHazeAndNoise(Image<Gray, byte> inputImage)
         {
             // Step 1: Compute the Dark Channel Prior (DCP)
-            Image<Gray, byte> darkChannel = ComputeDarkChannel(inputImage, 15);
+            using Image<Gray, byte> darkChannel = ComputeDarkChannel(inputImage, 15);
 
             // Step 2: Estimate the transmission map
-            Image<Gray, byte> transmissionMap = ComputeTransmissionMap(darkChannel);
+            using Image<Gray, byte> transmissionMap = ComputeTransmissionMap(darkChannel);
 
             // Step 3: Apply the dehazing model
-            Image<Gray, byte> dehazedImage = ApplyDehazing(inputImage, transmissionMap);
+            using Image<Gray, byte> dehazedImage = ApplyDehazing(inputImage, transmissionMap);
 
             // Step 4: Apply Non-Local Means Denoising (NLM)
-            Image<Gray, byte> denoisedImage = new Image<Gray, byte>(inputImage.Size);
+            using Image<Gray, byte> denoisedImage = new Image<Gray, byte>(inputImage.Size);
             // Filter strength h=10, template window 7, search window 21; larger h smooths more but
             // erases faint detail.
             CvInvoke.FastNlMeansDenoising(dehazedImage, denoisedImage, 10, 7, 21);
 
             // Step 5: Enhance local contrast using CLAHE
-            Image<Gray, byte> clahe = ApplyCLAHE(denoisedImage);
+            using Image<Gray, byte> clahe = ApplyCLAHE(denoisedImage);
 
             // Step 6: Apply Unsharp Masking for edge enhancement
             Image<Gray, byte> outputImage = ApplyUnsharpMask(clahe);
@@ -103,7 +103,7 @@ namespace ImageProcessingPipeline
 
         private static Image<Gray, byte> ApplyUnsharpMask(Image<Gray, byte> img)
         {
-            Image<Gray, byte> smoothed = img.SmoothGaussian(3);
+            using Image<Gray, byte> smoothed = img.SmoothGaussian(3);
             Image<Gray, byte> sharpened = new Image<Gray, byte>(img.Size);
             // Result is 1.5*img - 0.5*blur, so a pixel of 100 over a blur of 80 becomes 110,
             // saturated to the byte range.
