@@ -565,7 +565,6 @@ namespace ImageProcessingPipeline
             var paths = new List<string>(_data.Images);
             try
             {
-                estimate.RecordTaskCompletion();
                 for (int i = 0; i < paths.Count; i++)
                 {
                     string file = Path.Combine(folder, settings.Prefix + i.ToString().PadLeft(settings.Padding, '0') + extension);
