@@ -9,15 +9,10 @@ namespace ImageProcessingPipeline.Tests
 {
     public class EstimatedTimeTests
     {
-        [Theory]
-        [InlineData(0)]
-        public void NoMeasuredTask_EstimatesZero(int recorded)
+        [Fact]
+        public void NoMeasuredTask_EstimatesZero()
         {
             var et = new EstimatedTime();
-            for (int i = 0; i < recorded; i++)
-            {
-                et.RecordTaskCompletion();
-            }
             Thread.Sleep(20);
 
             Assert.Equal(TimeSpan.Zero, et.EstimateTimeRemaining(50));
