@@ -1835,9 +1835,11 @@ namespace ImageProcessingPipeline
                 Rectangle rect;
                 for (int y = 0; y < ff.Height; y++)
                 {
-                    for (int x = 0; x < ff.Width; x++)
+                    // Inner rows visit only their first and last pixel.
+                    int step = (y == 0 || y == ff.Height - 1) ? 1 : Math.Max(1, ff.Width - 1);
+                    for (int x = 0; x < ff.Width; x += step)
                     {
-                        if ((y == 0 || x == 0 || y == ff.Height - 1 || x == ff.Width - 1) && ff.Data[y, x, 0] != 0)
+                        if (ff.Data[y, x, 0] != 0)
                         {
                             CvInvoke.FloodFill(
                                 ff,
