@@ -59,7 +59,7 @@ public class StructuredIlluminator
         // widefield-like image without sectioning.
         using (var sum12 = phase1 + phase2)
         using (var sum = sum12 + phase3)
-        using (var img = (sum.Mul(0.33333333f)) as Image<Gray, float>)
+        using (var img = sum.Mul(0.33333333f))
         {
             var o = new Image<Gray, byte>(img.Size);
             for (int y = 0; y < img.Height; y++)
@@ -77,9 +77,9 @@ public class StructuredIlluminator
     // -------------
     // 兼容旧调用
     // -------------
-    public static Image<Gray, byte> CombineImages(System.Collections.Generic.List<Image<Gray, float>> phase1)
+    public static Image<Gray, byte> CombineImages(System.Collections.Generic.List<Image<Gray, float>> phases)
     {
-        return CombineImages(phase1[0], phase1[1], phase1[2]);
+        return CombineImages(phases[0], phases[1], phases[2]);
     }
 
     // ----------------------------
@@ -121,7 +121,7 @@ public class StructuredIlluminator
             if (!ReferenceEquals(r2, i2) && !ReferenceEquals(r2, img2)) r2.Dispose();
             if (!ReferenceEquals(r3, i3) && !ReferenceEquals(r3, img3)) r3.Dispose();
 
-            using (var demodRaw = Demodulate3Phase_New(i1, i2, i3, procP))
+            using (var demodRaw = Demodulate3Phase(i1, i2, i3, procP))
             {
                 Image<Gray, float> demod = demodRaw;
                 if (procP.EnableFinalFastNlMeans && procP.FinalNlmApplyToDemod)
@@ -198,7 +198,7 @@ public class StructuredIlluminator
         using var nlm2 = procP.EnableInputFastNlMeans ? img2 : null;
         using var nlm3 = procP.EnableInputFastNlMeans ? img3 : null;
 
-        using (var demodRaw = Demodulate3Phase_New(img1, img2, img3, procP))
+        using (var demodRaw = Demodulate3Phase(img1, img2, img3, procP))
         {
             Image<Gray, float> demod = demodRaw;
             if (procP.EnableFinalFastNlMeans && procP.FinalNlmApplyToDemod)
@@ -285,9 +285,9 @@ public class StructuredIlluminator
     }
 
     // ----------------------------
-    // 核心算法：3相位 -> RMS (New)
+    // 核心算法：3相位 -> RMS
     // ----------------------------
-    private static Image<Gray, float> Demodulate3Phase_New(
+    private static Image<Gray, float> Demodulate3Phase(
         Image<Gray, float> I1, Image<Gray, float> I2, Image<Gray, float> I3, SimProcessingParameters p)
     {
         if (I1 == null || I2 == null || I3 == null) return null;
@@ -320,11 +320,11 @@ public class StructuredIlluminator
             // the uniform (out-of-focus) part and keeps the modulation amplitude. Example: p1=10,
             // p2=p3=4 gives bs=4, qs=0, result 4.
             using (var sum23 = p2 + p3)
-            using (var med = (sum23.Mul(0.5)) as Image<Gray, float>)
+            using (var med = sum23.Mul(0.5))
             using (var diff1 = p1 - med)
-            using (var bs = (diff1.Mul(2f / 3f)) as Image<Gray, float>)
+            using (var bs = diff1.Mul(2f / 3f))
             using (var diff32 = p3 - p2)
-            using (var qs = (diff32.Mul((float)(1.0 / Math.Sqrt(3.0)))) as Image<Gray, float>)
+            using (var qs = diff32.Mul((float)(1.0 / Math.Sqrt(3.0))))
             {
                 Image<Gray, float> dBs = null, dQs = null;
                 try
@@ -340,24 +340,24 @@ public class StructuredIlluminator
                         dQs = qs.Clone();
                     }
 
-                    using (var sBs2 = (dBs.Mul(dBs)) as Image<Gray, float>)
-                    using (var sQs2 = (dQs.Mul(dQs)) as Image<Gray, float>)
+                    using (var sBs2 = dBs.Mul(dBs))
+                    using (var sQs2 = dQs.Mul(dQs))
                     {
                         // rms owns a new image that is returned to the caller, so it is not in a
                         // using block; every other intermediate here is disposed on exit.
-                        var rms = (sBs2 + sQs2) as Image<Gray, float>;
+                        var rms = sBs2 + sQs2;
                         CvInvoke.Sqrt(rms, rms);
-                        bool doShapAfter = p.UseSharpenAfter;
+                        bool doSharpenAfter = p.UseSharpenAfter;
                         // Demod-stage sharpening is skipped when final sharpening will run, so
                         // edges are not sharpened twice unless the flag is turned off.
-                        if (p.EnableFinalSharpen && p.DisableDemodSharpenWhenFinalSharpenEnabled) doShapAfter = false;
-                        if (doShapAfter)
+                        if (p.EnableFinalSharpen && p.DisableDemodSharpenWhenFinalSharpenEnabled) doSharpenAfter = false;
+                        if (doSharpenAfter)
                         {
                             using (var blur = rms.Clone())
                             {
                                 CvInvoke.GaussianBlur(rms, blur, new Size(0, 0), p.SharpenSigma, 0.0, BorderType.Reflect101);
-                                using (var hp = (rms - blur) as Image<Gray, float>)
-                                using (var hpScaled = hp.Mul((double)p.SharpenAmount))
+                                using (var hp = rms - blur)
+                                using (var hpScaled = hp.Mul(p.SharpenAmount))
                                 {
                                     CvInvoke.Add(rms, hpScaled, rms);
                                 }
@@ -397,7 +397,7 @@ public class StructuredIlluminator
             CvInvoke.GaussianBlur(den, shading, new Size(0, 0), p.ShadingSigma, 0.0, BorderType.Reflect101);
             // Subtracting a wide Gaussian (ShadingSigma) removes slow illumination shading from
             // each phase before demodulation.
-            return (den - shading) as Image<Gray, float>;
+            return den - shading;
         }
     }
 
@@ -466,20 +466,20 @@ public class StructuredIlluminator
             CvInvoke.GaussianBlur(src, microBG, new Size(0, 0), noiseSigma, 0.0, BorderType.Reflect101);
             CvInvoke.GaussianBlur(src, structBG, new Size(0, 0), structureSigma, 0.0, BorderType.Reflect101);
 
-            using (var srcSq = (src.Mul(src)) as Image<Gray, float>)
+            using (var srcSq = src.Mul(src))
             using (var srcSqBlur = srcSq.Clone())
             {
                 CvInvoke.GaussianBlur(srcSq, srcSqBlur, new Size(0, 0), structureSigma, 0.0, BorderType.Reflect101);
 
                 // Var = E[I^2] - (E[I])^2
-                using (var structBG2 = (structBG.Mul(structBG)) as Image<Gray, float>)
-                using (var structVar = (srcSqBlur - structBG2) as Image<Gray, float>)
+                using (var structBG2 = structBG.Mul(structBG))
+                using (var structVar = srcSqBlur - structBG2)
                 {
-                    double meanVarObj = CvInvoke.Mean(structVar).V0;
+                    double meanVar = CvInvoke.Mean(structVar).V0;
                     // eps is 0.8 times the mean local variance, so conf = var/(var+eps) approaches
                     // 1 in structured areas and 0 in flat ones. The 1e-6 keeps the division
                     // defined on a constant image.
-                    double eps = meanVarObj * 0.8 + 1e-6;
+                    double eps = meanVar * 0.8 + 1e-6;
 
                     using (var varPlusEps = new Image<Gray, float>(structVar.Size))
                     {
@@ -501,8 +501,8 @@ public class StructuredIlluminator
                                     // Blends the source where confidence is high with a doubly
                                     // smoothed background where it is low; smoothStrength scales
                                     // only the smooth part, so values below 1 darken flat regions.
-                                    using (var srcConf = src.Mul(conf) as Image<Gray, float>)
-                                    using (var microInv = microSmooth.Mul(invConf) as Image<Gray, float>)
+                                    using (var srcConf = src.Mul(conf))
+                                    using (var microInv = microSmooth.Mul(invConf))
                                     using (var microScaled = microInv.Mul(smoothStrength))
                                         return srcConf + microScaled;
                                 }
@@ -549,14 +549,14 @@ public class StructuredIlluminator
         // zero.
         if (range < 1e-12) return src.Clone();
 
-        using (var uint8In = src.Mat)
-        using (var tmp8 = new Mat(uint8In.Rows, uint8In.Cols, DepthType.Cv8U, 1))
+        using (var srcMat = src.Mat)
+        using (var tmp8 = new Mat(srcMat.Rows, srcMat.Cols, DepthType.Cv8U, 1))
         {
             // NLM runs on 8-bit data, so values are linearly stretched from min..max to 0..255 and
             // mapped back afterwards. This quantizes the image to 256 levels over its own range.
             double scaleToByte = 255.0 / range;
             double offset = -minV * scaleToByte;
-            uint8In.ConvertTo(tmp8, DepthType.Cv8U, scaleToByte, offset);
+            srcMat.ConvertTo(tmp8, DepthType.Cv8U, scaleToByte, offset);
 
             using (var denoised8 = new Mat(tmp8.Rows, tmp8.Cols, DepthType.Cv8U, 1))
             {
@@ -579,8 +579,8 @@ public class StructuredIlluminator
         using (var blur = img.Clone())
         {
             CvInvoke.GaussianBlur(img, blur, new Size(0, 0), sigma, 0.0, BorderType.Reflect101);
-            using (var hp = (img - blur) as Image<Gray, float>)
-            using (var hpScaled = hp.Mul((double)amount))
+            using (var hp = img - blur)
+            using (var hpScaled = hp.Mul(amount))
             {
                 CvInvoke.Add(img, hpScaled, img);
             }
