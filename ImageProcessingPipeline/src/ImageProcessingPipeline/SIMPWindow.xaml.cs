@@ -344,12 +344,12 @@ namespace ImageProcessingPipeline
 
                 // 6) Normalize back to 8-bit for display
                 var disp8U = NormalizeTo8U(sum);
-                var orig6 = disp8U.ToImage<Gray, byte>();
+                var processed8 = disp8U.ToImage<Gray, byte>();
                 // NormalizeTo8U already stretches to 0..255. This second min-max pass only changes
                 // values if that stretch left some range unused.
-                CvInvoke.Normalize(orig6, orig6, 0, 255, NormType.MinMax);
+                CvInvoke.Normalize(processed8, processed8, 0, 255, NormType.MinMax);
                 // 7) Show in the Processed border
-                SetImageToBorder(Processed, orig6);
+                SetImageToBorder(Processed, processed8);
             }
             catch (Exception ex)
             {

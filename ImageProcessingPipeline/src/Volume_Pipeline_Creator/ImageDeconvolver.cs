@@ -227,12 +227,12 @@ namespace Volume_Pipeline_Creator
             Image<Gray, float> f = g.Clone();
 
             // Opsiyonel: regularizasyon çekirdeği (küçük Gauss)
-            Mat laplacian = null;
+            Mat smoothKernel = null;
             if (options.RegularizationLambda > 0)
             {
-                // This is a 3×3 Gaussian and not a true Laplacian. f − K(f) is its high-pass part,
+                // This is a 3×3 Gaussian. f − K(f) is its high-pass part,
                 // and subtracting λ times it smooths f slightly on each iteration.
-                laplacian = CreateGaussianPsf(new Size(3, 3), 1.0);
+                smoothKernel = CreateGaussianPsf(new Size(3, 3), 1.0);
 
             }
 
@@ -253,20 +253,20 @@ namespace Volume_Pipeline_Creator
                 CvInvoke.AddWeighted(f, 1.0, residual, options.StepSize, 0.0, f);
 
                 // 7) opsiyonel küçük regularizasyon:
-                if (options.RegularizationLambda > 0 && laplacian != null)
+                if (options.RegularizationLambda > 0 && smoothKernel != null)
                 {
                     // Kernel ile konvolüsyon
-                    Image<Gray, float> ltmp = Convolve(f, laplacian);
+                    Image<Gray, float> smoothed = Convolve(f, smoothKernel);
 
-                    // ltmp2 = f - K(f)
-                    Image<Gray, float> ltmp2 = new Image<Gray, float>(input.Size);
-                    CvInvoke.Subtract(f, ltmp, ltmp2);
+                    // highPass = f - K(f)
+                    Image<Gray, float> highPass = new Image<Gray, float>(input.Size);
+                    CvInvoke.Subtract(f, smoothed, highPass);
 
-                    // f = f - λ * ltmp2
-                    CvInvoke.AddWeighted(f, 1.0, ltmp2, -options.RegularizationLambda, 0.0, f);
+                    // f = f - λ * highPass
+                    CvInvoke.AddWeighted(f, 1.0, highPass, -options.RegularizationLambda, 0.0, f);
 
-                    ltmp.Dispose();
-                    ltmp2.Dispose();
+                    smoothed.Dispose();
+                    highPass.Dispose();
                 }
 
                 // 8) f'in negatif değerlerini sıfırla
@@ -289,7 +289,7 @@ namespace Volume_Pipeline_Creator
             g.Dispose();
             psf.Dispose();
             f.Dispose();
-            laplacian?.Dispose();
+            smoothKernel?.Dispose();
 
             return output;
         }
@@ -735,8 +735,7 @@ namespace Volume_Pipeline_Creator
                 max255.Dispose();
                 min0.Dispose();
 
-                Image<Gray, byte> result = temp.Convert<Gray, byte>();
-                return result;
+                return temp.Convert<Gray, byte>();
             }
         }
     }
