@@ -425,7 +425,7 @@ namespace ImageProcessingPipeline
 
             // The untouched input is used for the final multiply. Only the clone named work is
             // blurred.
-            Image<Bgr, byte> src = input; // <-- PASS IMAGE DIRECTLY
+            Image<Bgr, byte> src = input;
             Image<Bgr, byte> work = src.Clone();
 
 
@@ -855,7 +855,7 @@ namespace ImageProcessingPipeline
         #endregion
 
 
-        #region DEGONVOLUTION
+        #region DECONVOLUTION
 
         public static Image<Bgr, byte> ApplyDeconvolution(Image<Bgr, byte> img, MainWindow.DeconvolutionClass p)
         {
@@ -863,7 +863,7 @@ namespace ImageProcessingPipeline
             // Disabled returns the same instance, not a copy, unlike the other filters here.
             if (p == null || !p.Enabled) return img;
 
-            DeconvolutionOptions DeconvolutionDialogOptions = new DeconvolutionOptions
+            DeconvolutionOptions options = new DeconvolutionOptions
             {
                 Method = (DeconvolutionMethod)p.Method,
                 Iterations = p.Iterations,
@@ -886,15 +886,15 @@ namespace ImageProcessingPipeline
             {
                 // Richardson-Lucy runs on color. Wiener runs on gray, which is expanded back to
                 // BGR.
-                if (DeconvolutionDialogOptions.Method == DeconvolutionMethod.RichardsonLucy)
+                if (options.Method == DeconvolutionMethod.RichardsonLucy)
                 {
-                    deconvolved = ImageDeconvolver.Deconvolve(img, DeconvolutionDialogOptions);
+                    deconvolved = ImageDeconvolver.Deconvolve(img, options);
                 }
                 else
                 {
                     using (Image<Gray, byte> gray = img.Convert<Gray, byte>())
                     {
-                        Image<Gray, byte> deconvolved_gray = ImageDeconvolver.Deconvolve(gray, DeconvolutionDialogOptions);
+                        Image<Gray, byte> deconvolved_gray = ImageDeconvolver.Deconvolve(gray, options);
                         deconvolved = deconvolved_gray.Convert<Bgr, byte>();
                         deconvolved_gray.Dispose();
                     }
@@ -909,7 +909,7 @@ namespace ImageProcessingPipeline
                     deconvolved = outImg;
                 }
 
-                // ClampOutput is inherently handled by 8-bit images, but you can keep it
+                // ClampOutput is inherently handled by 8-bit images
                 if (p.ClampOutput)
                 {
                     // nothing special needed for Image<Bgr,byte>
@@ -967,7 +967,7 @@ namespace ImageProcessingPipeline
         public static Image<TColor, TDepth> AdjustResize<TColor, TDepth>(Image<TColor, TDepth> inputImage, ImageDimensions dimensionsControl) where TColor : struct, IColor where TDepth : struct
         {
             // Check if Resize/Brightness is enabled
-            inputImage = ImageProcessing.AdjustResize<TColor, TDepth>(inputImage, dimensionsControl.IsResized, (double)dimensionsControl.Resize);
+            inputImage = ImageProcessing.AdjustResize<TColor, TDepth>(inputImage, dimensionsControl.IsResized, dimensionsControl.Resize);
             return inputImage;
         }
 
@@ -1294,24 +1294,24 @@ namespace ImageProcessingPipeline
 
         #endregion
         #region APPLY FLAT FIELD CORRECTION
-        public static Image<TColor, TDepth> ApplyFlatFieldCorrection<TColor, TDepth>(Image<TColor, TDepth> FlatImage, Image<TColor, TDepth> FieldCorrectedImage, FlatFieldCorrectionControl FFCC) where TColor : struct, IColor where TDepth : struct
+        public static Image<TColor, TDepth> ApplyFlatFieldCorrection<TColor, TDepth>(Image<TColor, TDepth> inputImage, Image<TColor, TDepth> flatImage, FlatFieldCorrectionControl flatFieldControl) where TColor : struct, IColor where TDepth : struct
         {
-            FlatImage = ApplyFlatFieldCorrection(FlatImage, FieldCorrectedImage, FFCC.ApplyFlatField, FFCC.Strength);
-            return FlatImage;
+            inputImage = ApplyFlatFieldCorrection(inputImage, flatImage, flatFieldControl.ApplyFlatField, flatFieldControl.Strength);
+            return inputImage;
         }
 
-        public static Image<TColor, TDepth> ApplyFlatFieldCorrection<TColor, TDepth>(Image<TColor, TDepth> FlatImage, Image<TColor, TDepth> FieldCorrectedImage, bool ApplyFlatField, double strength) where TColor : struct, IColor where TDepth : struct
+        public static Image<TColor, TDepth> ApplyFlatFieldCorrection<TColor, TDepth>(Image<TColor, TDepth> inputImage, Image<TColor, TDepth> flatImage, bool ApplyFlatField, double strength) where TColor : struct, IColor where TDepth : struct
         {
-            if (ApplyFlatField && FlatImage != null)
+            if (ApplyFlatField && inputImage != null)
             {
                 // Both images are reduced to 8-bit gray before correction, so the color returned
                 // is gray expanded to TColor.
-                using (Image<Gray, byte> flatGray = FlatImage.Convert<Gray, byte>())
-                using (Image<Gray, byte> fieldGray = FieldCorrectedImage.Convert<Gray, byte>())
-                using (Image<Gray, byte> corrected = FlatCorrect_GrayByte(flatGray, fieldGray, strength))
-                    FlatImage = corrected.Convert<TColor, TDepth>();
+                using (Image<Gray, byte> inputGray = inputImage.Convert<Gray, byte>())
+                using (Image<Gray, byte> flatGray = flatImage.Convert<Gray, byte>())
+                using (Image<Gray, byte> corrected = FlatCorrect_GrayByte(inputGray, flatGray, strength))
+                    inputImage = corrected.Convert<TColor, TDepth>();
             }
-            return FlatImage;
+            return inputImage;
         }
 
         /// <summary>
@@ -1771,8 +1771,7 @@ namespace ImageProcessingPipeline
 
                 // No floor of 1 is applied here. The correction routines raise zeros to 1
                 // themselves before dividing.
-                Image<Gray, byte> illum8 = f.Convert<Gray, byte>();
-                return illum8;
+                return f.Convert<Gray, byte>();
             }
             finally
             {
