@@ -280,13 +280,13 @@ namespace Databinding
             Images = new System.Collections.ObjectModel.ObservableCollection<string>();
         }
         // Method to load images from a path and update Images and SelectedImage
-        public void LoadImagesFromImagePath(string Image)
+        public void LoadImagesFromImagePath(string imagePath)
         {
-            LoadImages(ImageFileLoader.LoadImagesInSamePath(Image));
-            SelectedImage = Image;
+            LoadImages(ImageFileLoader.LoadImagesInSamePath(imagePath));
+            SelectedImage = imagePath;
             // SelectedImage already set Index; this repeats it and has no effect when the path is
             // not in the list.
-            Index = Images.IndexOf(Image);
+            Index = Images.IndexOf(imagePath);
         }
         public void AppendImages(IEnumerable<string> imagePaths)
         {

@@ -276,12 +276,12 @@ namespace ImageProcessingPipeline
                     Resize = dims.Resize
                 };
             }
-            if (control is FlatFieldCorrectionControl controls)
+            if (control is FlatFieldCorrectionControl flatField)
             {
                 return new FlatFieldClass()
                 {
-                    ApplyFlatField = controls.ApplyFlatField,
-                    Strength = controls.Strength
+                    ApplyFlatField = flatField.ApplyFlatField,
+                    Strength = flatField.Strength
                 };
             }
             if (control is ContrastControl contrast)

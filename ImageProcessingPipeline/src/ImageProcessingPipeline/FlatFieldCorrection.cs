@@ -42,9 +42,9 @@ namespace ImageProcessingPipeline
             using Image<Gray, float> flatFieldAccumulator = new Image<Gray, float>(firstImage.Size);
 
             // Accumulate images
-            foreach (string image in imagePaths)
+            foreach (string imagePath in imagePaths)
             {
-                using (Image<Gray, byte> img = new Image<Gray, byte>(image))
+                using (Image<Gray, byte> img = new Image<Gray, byte>(imagePath))
                 using (var img32 = img.Convert<Gray, float>())
                 {
                     // Sums in float so many 8-bit images never overflow. Example: 50 images at
@@ -86,9 +86,7 @@ namespace ImageProcessingPipeline
             CvInvoke.Divide(img32, flatF32, corrected, (reference.V0 + reference.V1 + reference.V2 + reference.V3) / flatF32.NumberOfChannels);
 
             // Converting back to the input depth rounds, and values above 255 saturate.
-            var correctedTypedImage = corrected.Convert<TColor, TDepth>();
-
-            return correctedTypedImage;
+            return corrected.Convert<TColor, TDepth>();
         }
     }
 }

@@ -30,9 +30,7 @@ namespace ImageProcessingPipeline
             using Image<Gray, byte> clahe = ApplyCLAHE(denoisedImage);
 
             // Step 6: Apply Unsharp Masking for edge enhancement
-            Image<Gray, byte> outputImage = ApplyUnsharpMask(clahe);
-
-            return outputImage;
+            return ApplyUnsharpMask(clahe);
         }
 
         // Compute Dark Channel

@@ -286,7 +286,7 @@ namespace ImageProcessingPipeline
                     break;
                 case "Output":
                     var output = new OutputControl(id);
-                    output.ProcesseRequested += Output_ProcessRequested;
+                    output.ProcessRequested += Output_ProcessRequested;
                     control = output;
                     break;
                 default:

@@ -121,12 +121,12 @@ namespace ImageProcessingPipeline
         /// Turns on calibration mode. The line and both end markers are added hidden to the canvas.
         /// They appear on the right-button press and drag, and are removed on release.
         /// </summary>
-        public void BeginCalibration(Canvas CanvasContainer, System.Windows.Controls.Image image)
+        public void BeginCalibration(Canvas canvasContainer, System.Windows.Controls.Image image)
         {
             IsCalibrating = true;
             AllowMovement = false;
             ZoomAllowed = false;
-            this.CanvasContainer = CanvasContainer;
+            CanvasContainer = canvasContainer;
             // Show message box to indicate calibration mode is active
             MessageBox.Show("Calibration mode activated\r\nPress the right hand mouse button down to start measurement.\r\nLift to finnish measurement.");
 
@@ -152,9 +152,9 @@ namespace ImageProcessingPipeline
                 Height = 10,
                 Visibility = Visibility.Hidden
             };
-            CanvasContainer.Children.Add(calibrationLine);
-            CanvasContainer.Children.Add(startPointCircle);
-            CanvasContainer.Children.Add(endPointCircle);
+            canvasContainer.Children.Add(calibrationLine);
+            canvasContainer.Children.Add(startPointCircle);
+            canvasContainer.Children.Add(endPointCircle);
             this.image = image;
         }
 
@@ -522,7 +522,7 @@ namespace ImageProcessingPipeline
         /// Sets an absolute scale and clears the pan. It does nothing when the current scale is
         /// below 1, although the pan has already been reset by then.
         /// </summary>
-        public void SetZoom(double Zoom)
+        public void SetZoom(double zoom)
         {
             if (child != null)
             {
@@ -532,19 +532,17 @@ namespace ImageProcessingPipeline
 
                 var st = GetScaleTransform(child);
 
-                double relative = Zoom;
-
                 // Check if we're trying to zoom out when the current scale is less than 1
                 if (st.ScaleX < 1 || st.ScaleY < 1)
                 {
                     return;  // Prevent zooming out if scale is less than 1
                 }
                 // Set the scale directly based on the provided Zoom value
-                st.ScaleX = relative;
-                st.ScaleY = relative;
+                st.ScaleX = zoom;
+                st.ScaleY = zoom;
 
                 // Update the internal zoom value
-                internalZoom = relative;
+                internalZoom = zoom;
             }
         }
 

@@ -10,7 +10,7 @@ namespace ImageProcessingPipeline.Controls
     {
         public int ControlID { get; set; }
         public event EventHandler IndexUp;
-        public event EventHandler ProcesseRequested;
+        public event EventHandler ProcessRequested;
         public event EventHandler<int> AdjustmentChanged;
         public event EventHandler<int> ManipulationComplete;
 
@@ -41,7 +41,7 @@ namespace ImageProcessingPipeline.Controls
         {
             // The panel only raises the request; the listener runs the processing and must read
             // the current settings itself.
-            ProcesseRequested?.Invoke(this, EventArgs.Empty);
+            ProcessRequested?.Invoke(this, EventArgs.Empty);
         }
 
         private void cmbFileFormat_SelectionChanged(object sender, SelectionChangedEventArgs e)
