@@ -85,19 +85,19 @@ namespace Image_Pipeline_Creator
                 ShiftDft(complexImg);
 
                 // Compute magnitude
-                using (VectorOfMat vm2 = new VectorOfMat())
+                using (VectorOfMat spectrumPlanes = new VectorOfMat())
                 {
-                    CvInvoke.Split(complexImg, vm2);
-                    Mat real = vm2[0];
-                    Mat imag = vm2[1];
+                    CvInvoke.Split(complexImg, spectrumPlanes);
+                    Mat real = spectrumPlanes[0];
+                    Mat imag = spectrumPlanes[1];
 
                     using (Mat mag = new Mat(rows, cols, DepthType.Cv32F, 1))
-                    using (Mat tmp1 = new Mat())
-                    using (Mat tmp2 = new Mat())
+                    using (Mat realSq = new Mat())
+                    using (Mat imagSq = new Mat())
                     {
-                        CvInvoke.Multiply(real, real, tmp1);
-                        CvInvoke.Multiply(imag, imag, tmp2);
-                        CvInvoke.Add(tmp1, tmp2, mag);
+                        CvInvoke.Multiply(real, real, realSq);
+                        CvInvoke.Multiply(imag, imag, imagSq);
+                        CvInvoke.Add(realSq, imagSq, mag);
                         CvInvoke.Sqrt(mag, mag);
 
                         // log(1 + magnitude)
@@ -176,11 +176,11 @@ namespace Image_Pipeline_Creator
                 ShiftDft(complexImg);
 
 // Split real/imag
-                using (VectorOfMat vm2 = new VectorOfMat())
+                using (VectorOfMat spectrumPlanes = new VectorOfMat())
                 {
-                    CvInvoke.Split(complexImg, vm2);
-                    Mat real = vm2[0];
-                    Mat imag = vm2[1];
+                    CvInvoke.Split(complexImg, spectrumPlanes);
+                    Mat real = spectrumPlanes[0];
+                    Mat imag = spectrumPlanes[1];
 
                     // Apply mask
                     Mat realMasked = new Mat();
@@ -201,22 +201,22 @@ namespace Image_Pipeline_Creator
 
                         // Inverse DFT
                         CvInvoke.Dft(complexMasked, complexMasked, DxtType.InvScale, 0);
-                        using (VectorOfMat vm3 = new VectorOfMat())
+                        using (VectorOfMat resultPlanes = new VectorOfMat())
                         {
-                            CvInvoke.Split(complexMasked, vm3);
-                            Mat bg = vm3[0];
+                            CvInvoke.Split(complexMasked, resultPlanes);
+                            Mat resultReal = resultPlanes[0];
                             // Take real part only
-                            Image<Gray, float> bgf = bg.ToImage<Gray, float>(false);
+                            Image<Gray, float> resultRealF = resultReal.ToImage<Gray, float>(false);
 
                             // Normalize to 0–255 using OpenCV
-                            using (Mat bgNormalized = new Mat())
+                            using (Mat normalized8 = new Mat())
                             {
 
                                 // Output is re-stretched to the full 0–255 range, so absolute
                                 // brightness of the input is not preserved.
                                 CvInvoke.Normalize(
-                                    src: bgf,
-                                    dst: bgNormalized,
+                                    src: resultRealF,
+                                    dst: normalized8,
                                     alpha: 0,
                                     beta: 255,
                                     normType: NormType.MinMax,
@@ -224,13 +224,13 @@ namespace Image_Pipeline_Creator
                                     mask: null);
 
                                 // Convert to Image<Gray, byte>
-                                Image<Gray, byte> filteredU8 = bgNormalized.ToImage<Gray, byte>(false);
+                                Image<Gray, byte> filteredU8 = normalized8.ToImage<Gray, byte>(false);
                                 // Check for constant image after normalization
                                 double minVal = 0, maxVal = 0;
                                 Point minLoc = new Point();
                                 Point maxLoc = new Point();
 
-                                CvInvoke.MinMaxLoc(bgNormalized, ref minVal, ref maxVal, ref minLoc, ref maxLoc);
+                                CvInvoke.MinMaxLoc(normalized8, ref minVal, ref maxVal, ref minLoc, ref maxLoc);
 
                                 // A constant result means MinMax had no range to stretch, so the
                                 // unfiltered copy is returned.
@@ -240,11 +240,11 @@ namespace Image_Pipeline_Creator
                                     filteredU8.Dispose();
                                     realMasked.Dispose();
                                     imagMasked.Dispose();
-                                    bgf.Dispose();
+                                    resultRealF.Dispose();
                                     imgF.Dispose();
                                     real.Dispose();
                                     imag.Dispose();
-                                    bg.Dispose();
+                                    resultReal.Dispose();
                                     complexPlanes[0].Dispose();
                                     complexPlanes[1].Dispose();
 
@@ -253,13 +253,13 @@ namespace Image_Pipeline_Creator
                                     return input.Clone(); // Return the original unmodified
                                 }
                                 // Free temporary Emgu wrapper (not needed since we copy data)
-                                bgf.Dispose();
+                                resultRealF.Dispose();
                                 imgF.Dispose();
                                 real.Dispose();
                                 imag.Dispose();
                                 realMasked.Dispose();
                                 imagMasked.Dispose();
-                                bg.Dispose();
+                                resultReal.Dispose();
                                 complexPlanes[0].Dispose();
                                 complexPlanes[1].Dispose();
                                 return filteredU8;

@@ -143,17 +143,17 @@ namespace Image_Pipeline_Creator
 
             for (int y = 0; y < h; y++)
             {
-                int dyF = y - cy;
+                int dy = y - cy;
 
                 for (int x = 0; x < w; x++)
                 {
-                    int dxF = x - cx;
+                    int dx = x - cx;
 
                     // Skip center
-                    if (dxF * dxF + dyF * dyF <= keepR2) continue;
+                    if (dx * dx + dy * dy <= keepR2) continue;
 
                     // Perpendicular distance from the line (project onto the normal)
-                    double dist = Math.Abs(dxF * ux + dyF * uy);
+                    double dist = Math.Abs(dx * ux + dy * uy);
 
                     if (dist > outerR) continue;
 
@@ -522,13 +522,13 @@ namespace Image_Pipeline_Creator
                 float[] prof = new float[w];
                 for (int x = 0; x < w; x++)
                 {
-                    double best = 0;
+                    double sum = 0;
                     int y0 = Math.Max(0, cy - axisHalfHeight);
                     int y1 = Math.Min(h - 1, cy + axisHalfHeight);
                     for (int y = y0; y <= y1; y++)
-                        best += f.Data[y, x, 0];
+                        sum += f.Data[y, x, 0];
 
-                    prof[x] = (float)best;
+                    prof[x] = (float)sum;
                 }
 
 
@@ -853,16 +853,16 @@ namespace Image_Pipeline_Creator
             int h = _spectrum.Height;
 
             using (Mat presetMask = FftFilter.CreatePresetMask(new System.Drawing.Size(w, h), preset))
-            using (Mat presetF = new Mat(h, w, DepthType.Cv8U, 1))
+            using (Mat presetU8 = new Mat(h, w, DepthType.Cv8U, 1))
             {
-                presetMask.ConvertTo(presetF, DepthType.Cv8U, 255.0, 0.0);
+                presetMask.ConvertTo(presetU8, DepthType.Cv8U, 255.0, 0.0);
 
                 using (Mat uiU8 = MaskBytesToMat8())
                 using (Mat tmp = new Mat(h, w, DepthType.Cv8U, 1))
                 {
                     // Scaling by 1/255 keeps the product in byte range. For example, 200 * 128 /
                     // 255 ≈ 100.
-                    CvInvoke.Multiply(uiU8, presetF, tmp, 1.0 / 255.0);
+                    CvInvoke.Multiply(uiU8, presetU8, tmp, 1.0 / 255.0);
                     System.Runtime.InteropServices.Marshal.Copy(tmp.DataPointer, _maskBytes, 0, _maskBytes.Length);
                 }
             }
@@ -1295,8 +1295,8 @@ namespace Image_Pipeline_Creator
                 int w = _spectrum.Width, h = _spectrum.Height;
                 int cx = w / 2, cy = h / 2;
 
-                // Exclude center DC area
-                int dcR = 6;
+                // Radius of the notch painted around each peak
+                int notchR = 6;
 
                 for (int y = 0; y < h; y++)
                 {
@@ -1311,13 +1311,13 @@ namespace Image_Pipeline_Creator
                         if (dx * dx + dy * dy < 30 * 30) continue;
 
                         // notch out peak area
-                        for (int yy = Math.Max(0, y - dcR); yy <= Math.Min(h - 1, y + dcR); yy++)
+                        for (int yy = Math.Max(0, y - notchR); yy <= Math.Min(h - 1, y + notchR); yy++)
                         {
                             int dy2 = yy - y;
-                            for (int xx = Math.Max(0, x - dcR); xx <= Math.Min(w - 1, x + dcR); xx++)
+                            for (int xx = Math.Max(0, x - notchR); xx <= Math.Min(w - 1, x + notchR); xx++)
                             {
                                 int dx2 = xx - x;
-                                if (dx2 * dx2 + dy2 * dy2 > dcR * dcR) continue;
+                                if (dx2 * dx2 + dy2 * dy2 > notchR * notchR) continue;
                                 // Indexing with the spectrum width is valid because the mask
                                 // stride equals that width.
                                 _maskBytes[yy * _spectrum.Width + xx] = 0;
@@ -1514,13 +1514,13 @@ namespace Image_Pipeline_Creator
 
 
             using (Emgu.CV.Mat presetMask32 = CreateMaskPreset(new System.Drawing.Size(w, h), preset, p))
-            using (Emgu.CV.Mat uiU8 = MaskBytesToMatFloat01())
+            using (Emgu.CV.Mat uiF32 = MaskBytesToMatFloat01())
             using (Emgu.CV.Mat tmp32 = new Emgu.CV.Mat(h, w, Emgu.CV.CvEnum.DepthType.Cv32F, 1))
             using (Emgu.CV.Mat tmp8 = new Emgu.CV.Mat(h, w, Emgu.CV.CvEnum.DepthType.Cv8U, 1))
             {
                 // Multiplying into the current mask means a preset can only darken it; values
                 // restored to white by painting survive only until the next multiply.
-                Emgu.CV.CvInvoke.Multiply(uiU8, presetMask32, tmp32);
+                Emgu.CV.CvInvoke.Multiply(uiF32, presetMask32, tmp32);
                 // ConvertTo saturates, so products are rounded into 0..255. For example, 0.5 * 0.5
                 // = 0.25 becomes 64.
                 tmp32.ConvertTo(tmp8, Emgu.CV.CvEnum.DepthType.Cv8U, 255.0, 0.0);

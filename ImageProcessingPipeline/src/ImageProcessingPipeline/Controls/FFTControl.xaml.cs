@@ -273,20 +273,20 @@ namespace ImageProcessingPipeline.Controls
             using (Mat src32f = new Mat())
             using (Mat complex = new Mat())
             using (Mat mag = new Mat())
-            using (Mat planeX = new Mat())
-            using (Mat planeY = new Mat())
-            using (Mat d1 = new Mat())
-            using (Mat fMat = new Mat())
-            using (Mat gMat = new Mat())
+            using (Mat real = new Mat())
+            using (Mat imag = new Mat())
+            using (Mat angle = new Mat())
+            using (Mat logMag = new Mat())
+            using (Mat display8 = new Mat())
             {
                 // Convert to 32F [0..255]
                 srcGray8.Mat.ConvertTo(src32f, DepthType.Cv32F, 1.0, 0.0);
-                using (Mat sizeMat = new Mat(src32f.Size, DepthType.Cv32F, 1))
+                using (Mat zeroImag = new Mat(src32f.Size, DepthType.Cv32F, 1))
                 using (VectorOfMat vm = new VectorOfMat())
                 {
-                    sizeMat.SetTo(new MCvScalar(0.0));
+                    zeroImag.SetTo(new MCvScalar(0.0));
                     vm.Push(src32f);
-                    vm.Push(sizeMat);
+                    vm.Push(zeroImag);
                     // Imaginary plane is all zeros, making a CV_32FC2 complex input for the
                     // forward DFT.
                     CvInvoke.Merge(vm, complex);
@@ -295,28 +295,28 @@ namespace ImageProcessingPipeline.Controls
                 CvInvoke.Dft(complex, complex, DxtType.Forward, 0); // complex channels: [0]=Re, [1]=Im
                 
 
-                // Split real/imag into planeX (Re), planeY (Im)
-                CvInvoke.ExtractChannel(complex, planeX, 0); // Re
-                CvInvoke.ExtractChannel(complex, planeY, 1); // Im
+                // Split into the real (Re) and imaginary (Im) planes
+                CvInvoke.ExtractChannel(complex, real, 0); // Re
+                CvInvoke.ExtractChannel(complex, imag, 1); // Im
 
                 // Magnitude
-                CvInvoke.CartToPolar(planeX, planeY, mag, d1, false);
+                CvInvoke.CartToPolar(real, imag, mag, angle, false);
 
-                // fMat = mag + 1
-                CvInvoke.Add(mag, new ScalarArray(1.0), fMat);
+                // logMag = mag + 1
+                CvInvoke.Add(mag, new ScalarArray(1.0), logMag);
 
                 // Log
-                CvInvoke.Log(fMat, fMat);
+                CvInvoke.Log(logMag, logMag);
 
                 // Shift for display (move DC to center)
-                ShiftDFTInPlace(fMat);
+                ShiftDFTInPlace(logMag);
 
                 // Normalize to 0..255 for display
-                CvInvoke.Normalize(fMat, fMat, 0, 255, NormType.MinMax);
+                CvInvoke.Normalize(logMag, logMag, 0, 255, NormType.MinMax);
 
-                fMat.ConvertTo(gMat, DepthType.Cv8U, 1.0, 0.0);
+                logMag.ConvertTo(display8, DepthType.Cv8U, 1.0, 0.0);
 
-                return MatToBitmapSourceGray8(gMat);
+                return MatToBitmapSourceGray8(display8);
             }
         }
 
