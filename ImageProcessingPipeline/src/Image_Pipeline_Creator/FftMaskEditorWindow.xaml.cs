@@ -1475,7 +1475,7 @@ namespace Image_Pipeline_Creator
 
         private MaskPresetParams BuildPresetParams()
         {
-            var pp = new MaskPresetParams
+            return new MaskPresetParams
             {
                 Radius = 0.25,
                 Radius2 = 0.35,
@@ -1484,8 +1484,6 @@ namespace Image_Pipeline_Creator
                 BandHalfWidth = 0.008,
                 AngleDeg = 0
             };
-
-            return pp;
         }
 
         private void ApplyPreset_Click(object sender, RoutedEventArgs e)

@@ -11,7 +11,7 @@ namespace ImageProcessingPipeline.Controls
     {
         public event EventHandler RemoveRequested;
 
-        public int ControlID { get; set; } // New property to identify the control
+        public int ControlID { get; set; }
 
         /// <summary>
         /// The integer argument is the control's ID, not the brightness; handlers must read the

@@ -13,7 +13,7 @@ namespace ImageProcessingPipeline.Controls
         /// The ID is only stored here; the panel never reads it, so the host decides what it
         /// identifies.
         /// </summary>
-        public int ControlID { get; set; } // New property to identify the control
+        public int ControlID { get; set; }
 
         public event EventHandler<CLAHEParameters> AdjustmentChanged;
         public event EventHandler<CLAHEParameters> ManipulationComplete;
@@ -77,15 +77,15 @@ namespace ImageProcessingPipeline.Controls
         private void EnableCLAHECheckBox_Click(object sender, RoutedEventArgs e)
         {
             // Toggling the checkbox commits without a live preview event, unlike the slider paths.
-            ManipulationChanged_Invoke();
+            ManipulationComplete_Invoke();
         }
 
         // Event handler for the Remove button
         private void OnRemoveButtonClicked(object sender, RoutedEventArgs e)
         {    RemoveRequested?.Invoke(this, EventArgs.Empty); }
 
-        // Invokes the ManipulationChanged event with current parameters
-        private void ManipulationChanged_Invoke()
+        // Invokes the ManipulationComplete event with current parameters
+        private void ManipulationComplete_Invoke()
         {
             ManipulationComplete?.Invoke(this, new CLAHEParameters
             {
@@ -109,12 +109,12 @@ namespace ImageProcessingPipeline.Controls
         // Event handlers for Slider PreviewMouseLeftButtonUp (Click events)
         private void TileGridSizeSlider_PreviewMouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            ManipulationChanged_Invoke();
+            ManipulationComplete_Invoke();
         }
 
         private void ClipLimitSlider_PreviewMouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            ManipulationChanged_Invoke();
+            ManipulationComplete_Invoke();
         }
 
         // Event handlers for UpDown ValueChanged events (Click events)
@@ -126,7 +126,7 @@ namespace ImageProcessingPipeline.Controls
             ClipLimitSlider.Value = ClipLimitUpDown.Value ?? ClipLimitSlider.Value;
             // UpDown edits commit straight away, since there is no drag to wait for; the preview
             // event is not raised on this path.
-            ManipulationChanged_Invoke();
+            ManipulationComplete_Invoke();
             // Re-subscribe
             ClipLimitSlider.ValueChanged += ClipLimitSlider_ValueChanged;
         }
@@ -136,7 +136,7 @@ namespace ImageProcessingPipeline.Controls
             // Temporarily unsubscribe to prevent recursion
             TileGridSizeSlider.ValueChanged -= TileGridSizeSlider_ValueChanged;
             TileGridSizeSlider.Value = TileGridSizeUpDown.Value ?? TileGridSizeSlider.Value;
-            ManipulationChanged_Invoke();
+            ManipulationComplete_Invoke();
             // Re-subscribe
             TileGridSizeSlider.ValueChanged += TileGridSizeSlider_ValueChanged;
         }

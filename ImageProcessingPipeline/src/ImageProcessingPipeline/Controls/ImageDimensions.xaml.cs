@@ -20,7 +20,7 @@ namespace ImageProcessingPipeline.Controls
             InitializeComponent();
             ControlID = ID;
 
-            // Attach event handlers for the new input methods (Updown and Slider)
+            // Attach event handlers for the input methods (Updown and Slider)
             updnResize.ValueChanged += UpdnResize_ValueChanged;
             // These handlers keep the slider and up-down box in step; the handlers wired in the
             // markup raise the panel's own events.

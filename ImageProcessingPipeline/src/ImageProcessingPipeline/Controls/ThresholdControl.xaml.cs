@@ -53,7 +53,7 @@ namespace ImageProcessingPipeline.Controls
             // drag yields an empty-width band at the lower value, not a reversed range.
             if (lower > upper) upper = lower;
 
-            var p = new ThresholdParameters
+            return new ThresholdParameters
             {
                 UseThresholding = chxEnable.IsChecked == true,
                 LowerThreshold = lower,
@@ -77,7 +77,6 @@ namespace ImageProcessingPipeline.Controls
                 MinArea = MinAreaFromSlider(sldMinArea.Value),
                 FillHoles = chxFillHoles.IsChecked == true
             };
-            return p;
         }
 
         private int BlurKFromSlider(double t) // 3, 5, 7...31
